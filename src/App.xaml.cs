@@ -1454,8 +1454,8 @@ public partial class App : System.Windows.Application
                     OnlineService.Instance.HeartbeatAsync();
                 }
             };
-            _pollTimer.Start();
         }
+        _pollTimer.Start();
     }
 
     private async Task ReceivePendingMemos()

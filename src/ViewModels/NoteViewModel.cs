@@ -166,6 +166,8 @@ public partial class NoteViewModel : ObservableObject
     partial void OnContentRichChanged(string? value) { Model.ContentRich = value; ScheduleSave(); }
     partial void OnColorChanged(string value) { Model.Color = value; ScheduleSave(); }
     partial void OnOpacityChanged(double value) { Model.Opacity = value; ScheduleSave(); }
+    partial void OnFontFamilyChanged(string value) { Model.FontFamily = value; ScheduleSave(); }
+    partial void OnFontSizeChanged(double value) { Model.FontSize = value; ScheduleSave(); }
     partial void OnPosXChanged(double value) { Model.PosX = value; ScheduleSave(); }
     partial void OnPosYChanged(double value) { Model.PosY = value; ScheduleSave(); }
     partial void OnWidthChanged(double value) { Model.Width = value; ScheduleSave(); }

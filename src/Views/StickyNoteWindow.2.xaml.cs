@@ -154,7 +154,7 @@ namespace StickyMemo.Views
             {
                 // Snapping runs before the clamp, so the final position always stays within the
                 // monitor's work area even when a snap target lies partly off-screen.
-                ComputeFoldedSnap(ref newLeft, ref newTop, livePreview: false);
+                ComputeFoldedSnap(ref newLeft, ref newTop, hardSnap: false);
             }
             ClampToWorkArea(ref newLeft, ref newTop);
 
@@ -213,8 +213,8 @@ namespace StickyMemo.Views
             // 접힘 상태에서 실제 드래그가 있었으면 마지막 스냅 한 번 적용
             if (_vm.IsFolded && wasDrag)
             {
-                // The live move calls the snap with livePreview: false. This final call with
-                // livePreview: true settles the resting position after a real drag.
+                // The live move pulls softly (hardSnap: false). This final call snaps hard to
+                // settle the resting position after a real drag.
                 ApplyMagneticSnap();
             }
 
@@ -226,7 +226,7 @@ namespace StickyMemo.Views
         {
             double newLeft = Left;
             double newTop  = Top;
-            ComputeFoldedSnap(ref newLeft, ref newTop, livePreview: true);
+            ComputeFoldedSnap(ref newLeft, ref newTop, hardSnap: true);
             Left = newLeft;
             Top = newTop;
         }
@@ -595,7 +595,7 @@ namespace StickyMemo.Views
                 return;
             }
 
-            string content = _vm.Content ?? "";
+            string content = GetPlainText();
             int pos = 0;
             // Matching ignores case and does not overlap. Searching "aa" in "aaaa" finds offsets 0
             // and 2, because each search resumes after the previous match.

@@ -141,8 +141,9 @@ public partial class StickyNoteWindow : Window
         var insertDtItem = new MenuItem { Header = LocalizationService.T("Ctx.InsertDateTime"), InputGestureText = "Ctrl+D" };
         insertDtItem.Click += (_, _) =>
         {
-            // The timestamp is appended on a new line at the end of the content, not at the caret.
-            _vm.Content += "\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+            // The timestamp is appended on a new line at the end of the document, not at the caret;
+            // the content sync then carries it to the view model.
+            AppendPlainText("\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
         };
         menu.Items.Add(insertDtItem);
 
@@ -473,6 +474,7 @@ public partial class StickyNoteWindow : Window
                     MaxHeight = foldedH;
                     _isAnimating = false;
                     SavePositionToModel();
+                    FadeBodyBackIn(dur);
                 };
                 RootBorder.BeginAnimation(OpacityProperty, fadeOut);
             }
@@ -543,6 +545,7 @@ public partial class StickyNoteWindow : Window
                     MinHeight = 80;
                     _isAnimating = false;
                     SavePositionToModel();
+                    FadeBodyBackIn(dur);
                 };
                 RootBorder.BeginAnimation(OpacityProperty, fadeOut);
             }
@@ -557,6 +560,18 @@ public partial class StickyNoteWindow : Window
                 SavePositionToModel();
             }
         }
+    }
+
+    /// <summary>
+    /// Brings the body back from the fold fade-out over the rest of the fold time. The base value
+    /// is set to the note's opacity and the fade-in stops when done, so no held animation
+    /// overrides later opacity changes.
+    /// </summary>
+    private void FadeBodyBackIn(TimeSpan dur)
+    {
+        RootBorder.Opacity = _vm.Opacity;
+        RootBorder.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(
+            0, _vm.Opacity, TimeSpan.FromMilliseconds(dur.TotalMilliseconds * 0.6)) { FillBehavior = FillBehavior.Stop });
     }
 
     private void SavePositionToModel()

@@ -726,7 +726,7 @@ namespace StickyMemo.Views
                     if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".gif" || ext == ".bmp" || ext == ".webp")
                     {
                         var copied = CopyToAttachments(file);
-                        _vm.Content += $"\n[📷 {System.IO.Path.GetFileName(copied)}]";
+                        AppendPlainText($"\n[📷 {System.IO.Path.GetFileName(copied)}]");
                     }
                     else if (ext == ".txt" || ext == ".md")
                     {
@@ -735,7 +735,7 @@ namespace StickyMemo.Views
                             // Text is read off the UI thread. An unreadable file is skipped, and
                             // the remaining files are still processed.
                             var text = await System.Threading.Tasks.Task.Run(() => System.IO.File.ReadAllText(file));
-                            _vm.Content += $"\n{text}";
+                            AppendPlainText($"\n{text}");
                         }
                         catch (Exception)
                         {
@@ -745,7 +745,7 @@ namespace StickyMemo.Views
                     else
                     {
                         var copied = CopyToAttachments(file);
-                        _vm.Content += $"\n[📄 {System.IO.Path.GetFileName(copied)}]";
+                        AppendPlainText($"\n[📄 {System.IO.Path.GetFileName(copied)}]");
                     }
                 }
                 // The attachment strip is refreshed once after all files, not once per file.
@@ -754,7 +754,7 @@ namespace StickyMemo.Views
             else if (e.Data.GetDataPresent(System.Windows.DataFormats.Text))
             {
                 var text = (string)e.Data.GetData(System.Windows.DataFormats.Text);
-                _vm.Content += $"\n{text}";
+                AppendPlainText($"\n{text}");
             }
         }
 

@@ -171,8 +171,9 @@ public partial class StickyNoteWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Only characters inside text runs add to `consumed`; element boundaries add nothing. A
-    /// negative index returns null, and an index past the last run returns ContentEnd.
+    /// Counts in GetPlainText's units: at each text run `consumed` is the TextRange text length up
+    /// to it, so paragraph and line breaks count as TextRange writes them. A negative index
+    /// returns null, and an index past the last run returns ContentEnd.
     /// </summary>
     private TextPointer? GetTextPointerAtPlainIndex(int index)
     {
@@ -183,6 +184,7 @@ public partial class StickyNoteWindow : System.Windows.Window
         {
             if (nav.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
             {
+                consumed = new TextRange(ContentTextBox.Document.ContentStart, nav).Text.Length;
                 var runText = nav.GetTextInRun(LogicalDirection.Forward);
                 // Using >= means an index at the exact end of a run resolves inside that run, not
                 // at the start of the next one.
@@ -778,6 +780,90 @@ public partial class StickyNoteWindow : System.Windows.Window
             // Otherwise the caret goes to the end of the last inserted block.
             ContentTextBox.CaretPosition = last.ContentEnd;
         }
+    }
+
+    // ── Format menu blocks ────────────────────────────────────────────────
+
+    /// <summary>Makes the caret's paragraph a heading of the given size (24/18/15 for H1/H2/H3).</summary>
+    private void ApplyHeading(double fontSize)
+    {
+        if (_vm.Model.IsLocked) return;
+        var heading = BuildHeadingBlock("", fontSize);
+        var paragraph = ContentTextBox.CaretPosition.Paragraph;
+        if (paragraph is null)
+        {
+            InsertBlocksAndSync(heading);
+            return;
+        }
+        paragraph.FontSize = heading.FontSize;
+        paragraph.FontWeight = heading.FontWeight;
+        paragraph.Margin = heading.Margin;
+        SyncContentToViewModel();
+        ContentTextBox.Focus();
+    }
+
+    /// <summary>Moves the selected text (if any) into a quote block after the caret's paragraph.</summary>
+    private void InsertQuoteBlock()
+    {
+        if (_vm.Model.IsLocked) return;
+        var text = ContentTextBox.Selection.Text;
+        ContentTextBox.Selection.Text = "";
+        InsertBlocksAndSync(BuildQuoteBlock(text));
+    }
+
+    /// <summary>Inserts a horizontal rule and an empty paragraph after it for the caret.</summary>
+    private void InsertHorizontalRule() => InsertBlocksAndSync(BuildHorizontalRuleBlock(), new Paragraph());
+
+    /// <summary>Inserts an empty rows × cols table with thin cell borders after the caret's paragraph.</summary>
+    private void InsertTable(int rows, int cols)
+    {
+        var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 6, 0, 6) };
+        for (int c = 0; c < cols; c++) table.Columns.Add(new TableColumn());
+        var group = new TableRowGroup();
+        for (int r = 0; r < rows; r++)
+        {
+            var row = new TableRow();
+            for (int c = 0; c < cols; c++)
+            {
+                row.Cells.Add(new TableCell(new Paragraph())
+                {
+                    BorderBrush = new SolidColorBrush(Color.FromArgb(144, 0x77, 0x77, 0x77)),
+                    BorderThickness = new Thickness(0.5),
+                    Padding = new Thickness(4, 2, 4, 2)
+                });
+            }
+            group.Rows.Add(row);
+        }
+        table.RowGroups.Add(group);
+        InsertBlocksAndSync(table);
+    }
+
+    /// <summary>Asks for a size such as "3x4" (rows × columns, 1–20 each) and inserts that table.</summary>
+    private void PromptInsertTable()
+    {
+        var dlg = new TextPromptDialog("표 크기 (행 x 열)", "3x3") { Owner = this };
+        if (dlg.ShowDialog() != true) return;
+        var parts = (dlg.Value ?? "").Split(new[] { 'x', 'X', '×', '*', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 2 && int.TryParse(parts[0], out int rows) && int.TryParse(parts[1], out int cols) &&
+            rows is >= 1 and <= 20 && cols is >= 1 and <= 20)
+            InsertTable(rows, cols);
+    }
+
+    /// <summary>Inserts the blocks at the caret as one edit on an unlocked note, then syncs once.</summary>
+    private void InsertBlocksAndSync(params Block[] blocks)
+    {
+        if (_vm.Model.IsLocked) return;
+        _suppressContentSync = true;
+        try
+        {
+            InsertBlocksAtCaret(blocks.ToList());
+        }
+        finally
+        {
+            _suppressContentSync = false;
+        }
+        SyncContentToViewModel();
+        ContentTextBox.Focus();
     }
 
     // ── URL auto-detection ────────────────────────────────────────────────

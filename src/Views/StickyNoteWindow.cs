@@ -63,6 +63,16 @@ namespace StickyMemo.Views
             return url;
         }
 
+        /// <summary>링크 대화상자가 받는 주소: http://, https://, www. 로 시작하고 공백 없이 절대 URI가 되는 것.</summary>
+        private static bool IsValidLinkUrl(string url)
+        {
+            if (string.IsNullOrEmpty(url) || url.Any(char.IsWhiteSpace)) return false;
+            bool knownPrefix = url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+                               url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+                               url.StartsWith("www.", StringComparison.OrdinalIgnoreCase);
+            return knownPrefix && Uri.TryCreate(NormalizeUrl(url), UriKind.Absolute, out _);
+        }
+
         #region LinkHoverHints
 
         private void ContentRtb_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -287,6 +297,22 @@ namespace StickyMemo.Views
             // RequestNavigate 핸들러는 중복 연결 방지 위해 먼저 제거 후 재연결
             hl.RequestNavigate -= OnHyperlinkRequestNavigate;
             hl.RequestNavigate += OnHyperlinkRequestNavigate;
+        }
+
+        /// <summary>선택 영역(없으면 캐럿)을 링크 대화상자에서 받은 주소의 하이퍼링크로 바꾼다. 표시 텍스트가 비면 주소를 그대로 보인다.</summary>
+        private void InsertLinkAtSelection()
+        {
+            if (_vm.Model.IsLocked) return;
+            var (url, display) = ShowLinkDialog(ContentTextBox.Selection.Text);
+            if (url == null || !Uri.TryCreate(NormalizeUrl(url), UriKind.Absolute, out var uri)) return;
+
+            ContentTextBox.Selection.Text = "";
+            var position = ContentTextBox.Selection.Start.GetInsertionPosition(LogicalDirection.Forward);
+            var hyperlink = new Hyperlink(new Run(string.IsNullOrEmpty(display) ? url : display), position) { NavigateUri = uri };
+            WireHyperlink(hyperlink);
+            ContentTextBox.CaretPosition = hyperlink.ElementEnd;
+            SyncContentToViewModel();
+            ContentTextBox.Focus();
         }
 
         private void OnHyperlinkRequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
@@ -611,6 +637,50 @@ namespace StickyMemo.Views
             AdjustFontSize(-2);
         }
 
+        private void Fmt_Color(object? sender, RoutedEventArgs e) =>
+            ShowSelectionColorMenu(sender, TextElement.ForegroundProperty, ContentTextBox.Foreground, "기본",
+                ("#E53935", "빨강"), ("#FB8C00", "주황"), ("#43A047", "초록"), ("#1E88E5", "파랑"), ("#8E24AA", "보라"), ("#757575", "회색"));
+
+        private void Fmt_Highlight(object? sender, RoutedEventArgs e) =>
+            ShowSelectionColorMenu(sender, TextElement.BackgroundProperty, Brushes.Transparent, "없음",
+                ("#FFF176", "노랑"), ("#A5D6A7", "연두"), ("#90CAF9", "하늘"), ("#F48FB1", "분홍"), ("#FFCC80", "주황"));
+
+        /// <summary>
+        /// 색 팔레트 메뉴를 보내는 쪽 버튼 아래(메뉴에서 부르면 마우스 위치)에 띄우고, 고른 색을
+        /// 선택 영역의 글자색/형광펜으로 적용한다. 첫 항목은 원래대로 되돌린다.
+        /// </summary>
+        private void ShowSelectionColorMenu(object? sender, DependencyProperty property, Brush resetBrush, string resetLabel,
+            params (string hex, string name)[] colors)
+        {
+            var menu = new ContextMenu
+            {
+                PlacementTarget = sender as UIElement ?? ContentTextBox,
+                Placement = sender is UIElement ? PlacementMode.Bottom : PlacementMode.MousePoint
+            };
+            menu.SetResourceReference(Control.BackgroundProperty, "MenuBackground");
+            menu.SetResourceReference(Control.ForegroundProperty, "MenuForeground");
+
+            void Add(string header, Brush brush)
+            {
+                var item = new MenuItem
+                {
+                    Header = header,
+                    Icon = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(4), Background = brush }
+                };
+                item.Click += (_, _) =>
+                {
+                    ContentTextBox.Selection.ApplyPropertyValue(property, brush);
+                    SyncContentToViewModel();
+                    ContentTextBox.Focus();
+                };
+                menu.Items.Add(item);
+            }
+            Add(resetLabel, resetBrush);
+            foreach (var (hex, name) in colors)
+                Add(name, new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)));
+            menu.IsOpen = true;
+        }
+
         /// <summary>
         /// 선택된 텍스트의 글꼴 크기를 delta 만큼 조정한다.
         /// </summary>
@@ -729,6 +799,30 @@ namespace StickyMemo.Views
             ImgAlignLeftBtn.Background   = (current == TextAlignment.Left)   ? hoverBrush : normal;
             ImgAlignCenterBtn.Background = (current == TextAlignment.Center) ? hoverBrush : normal;
             ImgAlignRightBtn.Background  = (current == TextAlignment.Right)  ? hoverBrush : normal;
+        }
+
+        /// <summary>본문 이미지(InlineUIContainer 안)를 담은 문단을 논리 트리를 거슬러 찾는다.</summary>
+        private static Paragraph? FindContainingParagraph(Image img)
+        {
+            DependencyObject? node = LogicalTreeHelper.GetParent(img);
+            while (node != null && node is not Paragraph)
+                node = LogicalTreeHelper.GetParent(node);
+            return node as Paragraph;
+        }
+
+        private void ImgAlignLeft_Click(object sender, RoutedEventArgs e)   => ApplyImageAlignment(TextAlignment.Left);
+        private void ImgAlignCenter_Click(object sender, RoutedEventArgs e) => ApplyImageAlignment(TextAlignment.Center);
+        private void ImgAlignRight_Click(object sender, RoutedEventArgs e)  => ApplyImageAlignment(TextAlignment.Right);
+
+        /// <summary>팝업이 가리키는 이미지의 문단 정렬을 바꾸고 강조/동기화한다.</summary>
+        private void ApplyImageAlignment(TextAlignment alignment)
+        {
+            if (_activeBodyImage == null) return;
+            var paragraph = FindContainingParagraph(_activeBodyImage);
+            if (paragraph == null) return;
+            paragraph.TextAlignment = alignment;
+            UpdateImagePopupAlignHighlight();
+            SyncContentToViewModel();
         }
         #endregion
     }

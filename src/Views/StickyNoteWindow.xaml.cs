@@ -334,8 +334,10 @@ public partial class StickyNoteWindow : Window
         // 180 ms so they finish together.
         var bodyFade = new DoubleAnimation(0, _vm.Opacity, TimeSpan.FromMilliseconds(180))
         {
-            EasingFunction = new QuadraticEase()
+            EasingFunction = new QuadraticEase(),
+            FillBehavior = FillBehavior.Stop
         };
+        RootBorder.Opacity = _vm.Opacity;
         var windowFade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180))
         {
             EasingFunction = new QuadraticEase()
@@ -469,6 +471,9 @@ public partial class StickyNoteWindow : Window
         }
 
         var duration = TimeSpan.FromMilliseconds(_animSpeed);
+        // The fades stop when done and fall back to this base value, so later opacity changes
+        // (menu, hover) are not overridden by a held animation.
+        RootBorder.Opacity = _vm.Opacity;
 
         if (_animStyle == "slide")
         {
@@ -476,7 +481,7 @@ public partial class StickyNoteWindow : Window
             // height.
             int offset = _vm.IsFolded ? 8 : 16;
             var slide = new DoubleAnimation(offset, 0, duration) { EasingFunction = new QuadraticEase() };
-            var fade = new DoubleAnimation(0, _vm.Opacity, duration);
+            var fade = new DoubleAnimation(0, _vm.Opacity, duration) { FillBehavior = FillBehavior.Stop };
             var translate = new TranslateTransform(0, offset);
             RootBorder.RenderTransform = translate;
             translate.BeginAnimation(TranslateTransform.YProperty, slide);
@@ -487,7 +492,7 @@ public partial class StickyNoteWindow : Window
         if (_animStyle == "scale")
         {
             var grow = new DoubleAnimation(0.92, 1, duration) { EasingFunction = new QuadraticEase() };
-            var fade = new DoubleAnimation(0, _vm.Opacity, duration);
+            var fade = new DoubleAnimation(0, _vm.Opacity, duration) { FillBehavior = FillBehavior.Stop };
             var scale = new ScaleTransform(0.92, 0.92);
             RootBorder.RenderTransformOrigin = new Point(0.5, 0.5);
             RootBorder.RenderTransform = scale;
@@ -498,7 +503,7 @@ public partial class StickyNoteWindow : Window
         }
 
         // Any style other than "slide" or "scale" falls back to a plain fade.
-        var fadeOnly = new DoubleAnimation(0, _vm.Opacity, duration);
+        var fadeOnly = new DoubleAnimation(0, _vm.Opacity, duration) { FillBehavior = FillBehavior.Stop };
         RootBorder.BeginAnimation(OpacityProperty, fadeOnly);
     }
 
