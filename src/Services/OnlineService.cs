@@ -263,7 +263,7 @@ public class OnlineService : IDisposable
         catch { return null; }
     }
 
-    public async Task<(bool success, string message)> UpdateWorkspaceAsync(string workspaceId, string name, string description, string color)
+    public async Task<(bool success, string message)> UpdateWorkspaceAsync(string workspaceId, string? name = null, string? description = null, string? color = null)
     {
         try
         {
@@ -377,7 +377,7 @@ public class OnlineService : IDisposable
 
     // ── Invites ──
 
-    public async Task<(bool success, string message, CreatedInvite? invite)> CreateInviteAsync(string type, string? workspaceId, int? expiresInHours, int? maxUses)
+    public async Task<(bool success, string message, CreatedInvite? invite)> CreateInviteAsync(string type, string? workspaceId = null, int? expiresInHours = null, int? maxUses = null)
     {
         try
         {
