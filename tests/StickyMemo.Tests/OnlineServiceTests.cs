@@ -159,7 +159,7 @@ public class OnlineServiceTests
         Assert.NotNull(detail);
         Assert.Equal("member", detail.MyRole);
         Assert.Equal(group!.Id, Assert.Single(detail.Groups).Id);
-        Assert.Equal([owner.FriendCode, joiner.FriendCode], detail.Members.Select(m => m.FriendCode).Order());
+        Assert.Equal(new[] { owner.FriendCode, joiner.FriendCode }.Order(), detail.Members.Select(m => m.FriendCode).Order());
         Assert.Equal(2, Assert.Single(await Online.GetMyWorkspacesAsync()).MemberCount);
         var denied = await Online.UpdateWorkspaceAsync(ws.Id, color: "#000000");
         Assert.Equal((false, "권한이 없습니다."), denied);
