@@ -78,6 +78,7 @@ public partial class NoteViewModel : ObservableObject
 
     public void RequestDelete()
     {
+        Model.DeletedAt = DateTime.Now;
         DatabaseService.Instance.SoftDeleteNote(Model.Id);
         DeleteRequested?.Invoke(this);
     }
