@@ -4,7 +4,9 @@
 // It prints "listening on http://127.0.0.1:<port>" once it is ready.
 
 const crypto = require('crypto');
+const fs = require('fs');
 const http = require('http');
+const path = require('path');
 const express = require('express');
 const { Server } = require('socket.io');
 
@@ -482,6 +484,26 @@ app.post('/api/memos/:id/read', auth, (req, res) => {
   markDelivered(m);
   m.readAt = m.readAt || now();
   res.json({ message: '읽음' });
+});
+
+// ── Updates: what the folder MEMO_UPDATE_DIR holds, read on each request. Its latest.json is
+// {version, releaseNotes, file}, and file (a zip of the program folder) lies beside it. ──
+
+const updateDir = process.env.MEMO_UPDATE_DIR || path.join(__dirname, 'update');
+const latestUpdate = () => {
+  try { return JSON.parse(fs.readFileSync(path.join(updateDir, 'latest.json'), 'utf8')); } catch { return null; }
+};
+
+app.get('/api/update/latest', (req, res) => {
+  const u = latestUpdate();
+  if (!u) return res.status(404).json({ error: '업데이트 정보가 없습니다.' });
+  res.json({ version: String(u.version), releaseNotes: u.releaseNotes || '' });
+});
+
+app.get('/api/update/download', (req, res) => {
+  const u = latestUpdate();
+  if (!u || !u.file) return res.status(404).json({ error: '업데이트 파일이 없습니다.' });
+  res.sendFile(path.resolve(updateDir, u.file));
 });
 
 // ── Anything else, and errors: JSON as well ──

@@ -10,11 +10,11 @@ namespace StickyMemo.Tests;
 /// </summary>
 public class OnlineServiceTests
 {
-    private record User(string Token, string Id, string Nickname, string FriendCode);
+    internal record User(string Token, string Id, string Nickname, string FriendCode);
 
     private static OnlineService Online => OnlineService.Instance;
 
-    private static string Url => Environment.GetEnvironmentVariable("MEMO_SERVER_URL") is { Length: > 0 } url
+    internal static string Url => Environment.GetEnvironmentVariable("MEMO_SERVER_URL") is { Length: > 0 } url
         ? url
         : throw new InvalidOperationException("MEMO_SERVER_URL is not set: start stubs/memo-server (see README), or run .ci/run");
 
@@ -28,9 +28,9 @@ public class OnlineServiceTests
         return new User(token, id, nick, code);
     }
 
-    private static void SignIn(User u) => Online.Configure(Url, u.Token);
+    internal static void SignIn(User u) => Online.Configure(Url, u.Token);
 
-    private static async Task<(User a, User b)> Friends()
+    internal static async Task<(User a, User b)> Friends()
     {
         var a = await Register("Alice");
         var b = await Register("Bob");

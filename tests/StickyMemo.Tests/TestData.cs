@@ -18,7 +18,7 @@ internal static class TestData
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(AppFolder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Root);
     }
