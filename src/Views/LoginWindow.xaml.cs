@@ -62,6 +62,9 @@ public partial class LoginWindow : Window
                 return;
             }
 
+            // Register and login go to the server the settings point at.
+            OnlineService.Instance.Configure(SettingsService.Instance.Load().OnlineServerUrl, "");
+
             if (isReg)
             {
                 bool ok;

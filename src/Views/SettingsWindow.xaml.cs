@@ -710,7 +710,7 @@ public partial class SettingsWindow : Window
 
     private void SetLock_Click(object sender, RoutedEventArgs e)
     {
-        var dlg = new LockDialog(create: true) { Owner = this };
+        var dlg = new LockDialog(isNewLock: true) { Owner = this };
         if (!(dlg.ShowDialog() ?? false)) return;
 
         var s = SettingsService.Instance.Load();
@@ -727,7 +727,7 @@ public partial class SettingsWindow : Window
         // Nothing to clear when no lock is set.
         if (string.IsNullOrEmpty(s.AppLockHash)) return;
 
-        var dlg = new LockDialog(create: false) { Owner = this };
+        var dlg = new LockDialog(isNewLock: false) { Owner = this };
         if (!(dlg.ShowDialog() ?? false)) return;
 
         // The old password must verify before the hash and salt are removed.
