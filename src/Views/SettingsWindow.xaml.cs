@@ -34,10 +34,6 @@ public partial class SettingsWindow : Window
     {
         InitializeComponent();
         BuildNavigation();
-        LoadSettings();
-        LoadStats();
-        LoadVersionInfo();
-        LoadFriendsPanel();
 
         SliderFontSize.ValueChanged += (_, _) =>
             TxtFontSize.Text = $"{(int)SliderFontSize.Value}pt";
@@ -49,6 +45,11 @@ public partial class SettingsWindow : Window
             TxtHeight.Text = $"{(int)SliderHeight.Value}px";
         SliderFoldedWidth.ValueChanged += (_, _) =>
             TxtFoldedWidth.Text = $"{(int)SliderFoldedWidth.Value}px";
+
+        LoadSettings();
+        LoadStats();
+        LoadVersionInfo();
+        LoadFriendsPanel();
 
         ShowPanel("general");
 
@@ -284,7 +285,7 @@ public partial class SettingsWindow : Window
     {
         var ver = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0);
         string v = $"v{ver.Major}.{ver.Minor}.{ver.Build}";
-        TxtCurrentVersion.Text = "v" + v;
+        TxtCurrentVersion.Text = v;
         TxtAboutVersion.Text = "StickyMemo " + v;
     }
 
@@ -453,7 +454,8 @@ public partial class SettingsWindow : Window
             };
 
             toast.BeginAnimation(OpacityProperty, fadeIn);
-            toast.BeginAnimation(OpacityProperty, fadeOut);
+            // Composed onto the fade-in, which it overrides only once its own 1.5 s delay is over.
+            toast.BeginAnimation(OpacityProperty, fadeOut, System.Windows.Media.Animation.HandoffBehavior.Compose);
         }
     }
 
