@@ -1952,7 +1952,7 @@ public partial class App : System.Windows.Application
         {
             var sendAt = dlg.ScheduledResult.SendAt;
             var timeStr = sendAt.ToString("M/d HH:mm");
-            noteWindow.ShowSendComplete(dlg.SelectedFriend.Nickname + "에게 " + timeStr + " 예약됨");
+            noteWindow.ShowSendComplete(dlg.SelectedFriend.Nickname, dlg.SelectedFriend.Nickname + "에게 " + timeStr + " 전송 예약됨");
             NotificationService.Instance.Play(SoundEvent.Reminder);
         }
     }

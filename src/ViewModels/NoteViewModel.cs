@@ -129,6 +129,7 @@ public partial class NoteViewModel : ObservableObject
         {
             Title = Model.Title,
             Content = Model.Content,
+            ContentRich = Model.ContentRich,
             ContentType = Model.ContentType,
             Color = Model.Color,
             Opacity = Model.Opacity,

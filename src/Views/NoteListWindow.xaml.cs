@@ -748,8 +748,8 @@ namespace StickyMemo.Views
                 // exactly on top of the original.
                 var dup = new Note
                 {
-                    Title = note.Title, Content = note.Content, ContentType = note.ContentType,
-                    Color = note.Color, FontFamily = note.FontFamily, FontSize = note.FontSize,
+                    Title = note.Title, Content = note.Content, ContentRich = note.ContentRich, ContentType = note.ContentType,
+                    Color = note.Color, Opacity = note.Opacity, FontFamily = note.FontFamily, FontSize = note.FontSize,
                     CategoryId = note.CategoryId, Width = note.Width, Height = note.Height,
                     PosX = note.PosX + 30, PosY = note.PosY + 30
                 };

@@ -474,8 +474,8 @@ namespace StickyMemo.Views
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Locked memo: block all keyboard shortcuts that would modify content
-            if (_vm.Model.IsLocked)
+            // Locked memo: block the shortcuts that would modify content (image paste, timestamp)
+            if (_vm.Model.IsLocked && (e.Key == Key.V || e.Key == Key.D) && Keyboard.Modifiers == ModifierKeys.Control)
                 return;
 
             // Ctrl+V with image in clipboard → paste as attachment
@@ -616,7 +616,9 @@ namespace StickyMemo.Views
             if (_findPositions.Count > 0)
             {
                 _findIndex = 0;
-                HighlightFind();
+                // Focus stays in the find box while typing; the note shows the match as an
+                // inactive selection.
+                HighlightFind(focusNote: false);
             }
         }
 
@@ -648,14 +650,14 @@ namespace StickyMemo.Views
             HighlightFind();
         }
 
-        private void HighlightFind()
+        private void HighlightFind(bool focusNote = true)
         {
             int start = _findPositions[_findIndex];
             // Uses the keyword length, assuming the matched text in the content has the same
             // length as the keyword.
             int length = FindTextBox.Text.Length;
 
-            ContentTextBox.Focus();
+            if (focusNote) ContentTextBox.Focus();
             SelectPlainRange(start, length);
 
             FindCount.Text = $"{_findIndex + 1}/{_findPositions.Count}";

@@ -428,12 +428,14 @@ namespace StickyMemo.Views
                 if (_stackPopup != null) _stackPopup.IsOpen = false;
                 _stackPopup = null;
                 double offset = 25.0;
+                // Fan-out is measured from this note's position before any note moves, so the
+                // list order (by Id) sets the 25-unit cascade. Example: the third note goes to
+                // Left+50, Top+50.
+                double baseLeft = Left, baseTop = Top;
                 for (int i = 0; i < groupRef.Count; i++)
                 {
-                    // Fan-out is measured from this note's position, so the list order (by Id)
-                    // sets the 25-unit cascade. Example: the third note goes to Left+50, Top+50.
-                    groupRef[i].Left = Left + i * offset;
-                    groupRef[i].Top = Top + i * offset;
+                    groupRef[i].Left = baseLeft + i * offset;
+                    groupRef[i].Top = baseTop + i * offset;
                 }
             });
             actionBar.Children.Add(btnTidy);
@@ -698,8 +700,15 @@ namespace StickyMemo.Views
 
         #region Drag & Drop Files
 
+        // Set while this note's RichTextBox is the drag source: GiveFeedback is raised on the
+        // source after every DragOver, which clears it first.
+        private bool _ownTextDrag;
+
+        private void ContentRtb_GiveFeedback(object sender, System.Windows.GiveFeedbackEventArgs e) => _ownTextDrag = true;
+
         private void Window_DragOver(object sender, System.Windows.DragEventArgs e)
         {
+            _ownTextDrag = false;
             // Only file drops set the Copy effect here.
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
@@ -710,6 +719,9 @@ namespace StickyMemo.Views
 
         private async void Window_Drop(object sender, System.Windows.DragEventArgs e)
         {
+            // The note's own text drag is left to the RichTextBox, which moves the text to where
+            // it is dropped.
+            if (_ownTextDrag) return;
             e.Handled = true;
             // A locked note takes no drops, but the event is still marked handled.
             if (_vm.Model.IsLocked) return;

@@ -202,9 +202,8 @@ namespace StickyMemo.Views
                     errorLbl.Visibility = Visibility.Collapsed;
                     return;
                 }
-                // This check uses the untrimmed text while DoInsert trims first, so a URL with
-                // trailing spaces can show an error here yet still be accepted on Insert.
-                if (StickyNoteWindow.IsValidLinkUrl(urlBox.Text))
+                // Checks the trimmed text, as DoInsert does.
+                if (StickyNoteWindow.IsValidLinkUrl(urlBox.Text.Trim()))
                     errorLbl.Visibility = Visibility.Collapsed;
                 else
                 {

@@ -330,14 +330,15 @@ public partial class StickyNoteWindow
     }
 
     /// <summary>전송 완료 — 1.5초 후 오버레이 숨김</summary>
-    public void ShowSendComplete(string friendName)
+    public void ShowSendComplete(string friendName, string? message = null)
     {
         // Green is set for success; every path that hides the banner puts back the default blue,
         // so the next ShowSendOverlay starts blue.
         SendOverlay.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xE0, 0x43, 0xA0, 0x47));
         SendOverlayIcon.Text = "✅";
-        SendOverlayText.Text = friendName + "에게 전송 완료!";
+        SendOverlayText.Text = message ?? friendName + "에게 전송 완료!";
         SendOverlayProgress.Text = "";
+        SendOverlay.Visibility = Visibility.Visible;
 
         // The success banner stays for 1.5 s, then fades out over 300 ms.
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };

@@ -215,16 +215,17 @@ public partial class StickyNoteWindow
         var fileName = Path.GetFileName(sourcePath);
         var dest = Path.Combine(dir, fileName);
         // On a name clash the copy gets a time-of-day suffix, e.g. "a.png" becomes "a_142305.png"
-        // at 14:23:05.
+        // at 14:23:05, and a further clash in that second a counter: "a_142305_2.png".
         if (File.Exists(dest))
         {
             var name = Path.GetFileNameWithoutExtension(fileName);
             var ext = Path.GetExtension(fileName);
-            dest = Path.Combine(dir, $"{name}_{DateTime.Now:HHmmss}{ext}");
+            var stem = $"{name}_{DateTime.Now:HHmmss}";
+            dest = Path.Combine(dir, stem + ext);
+            for (int n = 2; File.Exists(dest); n++)
+                dest = Path.Combine(dir, $"{stem}_{n}{ext}");
         }
-        // Overwrite is true, so a second clash within the same second replaces that earlier
-        // suffixed copy.
-        File.Copy(sourcePath, dest, overwrite: true);
+        File.Copy(sourcePath, dest);
         return dest;
     }
 
