@@ -886,6 +886,7 @@ public partial class App : System.Windows.Application
             _noteListWindow.OpenNoteRequested += OpenNote;
             _noteListWindow.NewNoteRequested += CreateNewNote;
             _noteListWindow.NotesDeletedFromList += CloseDeletedNoteWindows;
+            _noteListWindow.NoteChangedFromList += ApplyListChange;
             _noteListWindow.UndoRestoreRequested += UndoRestore;
             _noteListWindow.Closed += (_, _) => _noteListWindow = null;
         }
@@ -982,35 +983,9 @@ public partial class App : System.Windows.Application
 
     private void ShowSettingsToFriendsTab()
     {
-        if (_settingsWindow != null && _settingsWindow.IsLoaded)
-        {
-            _settingsWindow.Activate();
-            _settingsWindow.ShowFriendsTab();
-            return;
-        }
-        var settings = new SettingsWindow();
-        _settingsWindow = settings;
-        settings.Closed += (_, _) =>
-        {
-            if (_settingsWindow == settings) _settingsWindow = null;
-        };
-        ApplyTitleBarTheme(settings, _currentTheme == "dark");
-        settings.SettingsChanged += () =>
-        {
-            SettingsService.Instance.Reload();
-            var newSettings = SettingsService.Instance.Load();
-            RebuildTrayMenu();
-            InitializeOnlineService(newSettings);
-        };
-        settings.OpenFriendsRequested += () =>
-        {
-            var settingsCheck = SettingsService.Instance.Load();
-            if (settingsCheck.OnlineEnabled && !string.IsNullOrEmpty(settingsCheck.OnlineToken))
-                ShowFriendsWindow();
-        };
-        settings.UpdateRequested += () => Shutdown();
-        settings.Loaded += (_, _) => settings.ShowFriendsTab();
-        settings.Show();
+        // Opened and wired as from the tray, so changes saved there apply the same way.
+        ShowSettings();
+        _settingsWindow?.ShowFriendsTab();
     }
 
     private void OpenFavorite(int slot)
@@ -1769,6 +1744,7 @@ public partial class App : System.Windows.Application
             _noteListWindow.OpenNoteRequested += OpenNote;
             _noteListWindow.NewNoteRequested += CreateNewNote;
             _noteListWindow.NotesDeletedFromList += CloseDeletedNoteWindows;
+            _noteListWindow.NoteChangedFromList += ApplyListChange;
             _noteListWindow.UndoRestoreRequested += UndoRestore;
             _noteListWindow.Closed += (_, _) => _noteListWindow = null;
         }
@@ -2193,6 +2169,18 @@ public partial class App : System.Windows.Application
             lock (_openNotesLock) _openNotes.Remove(win);
             win.Close();
         }
+    }
+
+    /// <summary>An open note takes the colour, category and favourite the list just saved, so its next save keeps them.</summary>
+    private void ApplyListChange(Models.Note note)
+    {
+        StickyNoteWindow? win;
+        lock (_openNotesLock)
+            win = _openNotes.FirstOrDefault(w => w.ViewModel.Model.Id == note.Id);
+        if (win == null) return;
+        win.ViewModel.Color = note.Color;
+        win.ViewModel.CategoryId = note.CategoryId;
+        win.ViewModel.Model.IsFavorite = note.IsFavorite;
     }
 
     private void CloseDeletedNoteWindows(List<string> deletedIds)

@@ -17,12 +17,14 @@ namespace StickyMemo.Views
         private bool _initialized = false;
         private Point _dragStartPoint;
         private readonly System.Windows.Threading.DispatcherTimer _refreshTimer;
-        private int _lastCategoryHash = 0;
+        private string? _lastCategorySignature;
         private bool _forceClose;
 
         public event Action<Note>? OpenNoteRequested;
         public event Action? NewNoteRequested;
         public event Action<List<string>>? NotesDeletedFromList;
+        /// <summary>Raised with each note the list has just saved, so an open window can take it over.</summary>
+        public event Action<Note>? NoteChangedFromList;
 
         public NoteListWindow()
         {
@@ -79,9 +81,9 @@ namespace StickyMemo.Views
             _refreshTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
             _refreshTimer.Tick += (_, _) =>
             {
-                // While several notes are selected, the periodic refresh is skipped. Resetting
-                // ItemsSource would drop the multi-selection in the middle of a bulk action.
-                if (NoteListBox.SelectedItems.Count > 1) return;
+                // While any note is selected, the periodic refresh is skipped. Resetting
+                // ItemsSource would drop the selection before a context-menu or bulk action.
+                if (NoteListBox.SelectedItems.Count > 0) return;
                 RefreshAll();
             };
             // The timer only runs while the window is shown. Closing hides the window instead of
@@ -170,7 +172,7 @@ namespace StickyMemo.Views
             foreach (var id in ids)
             {
                 var note = DatabaseService.Instance.GetNote(id);
-                if (note != null) action(note);
+                if (note != null) { action(note); NoteChangedFromList?.Invoke(note); }
             }
             RefreshAll();
         }
@@ -186,13 +188,14 @@ namespace StickyMemo.Views
             {
                 _vm.Refresh();
 
-                // 카테고리 변경 여부 체크 후 패널 + 메뉴 갱신
-                int catHash = _vm.Categories.Count + _vm.Categories.Sum(c => c.Count);
-                // The field starts at 0, so the first refresh always builds the panel. The only
-                // exception is when there are no categories at all, which also sums to 0.
-                if (catHash != _lastCategoryHash)
+                // 카테고리 변경 여부 체크 후 패널 + 메뉴 갱신: names, colours, counts and the
+                // active filter all show in the panel. The field starts null, so the first
+                // refresh always builds it.
+                string catSignature = _vm.SelectedFilter + "|" + string.Join("|",
+                    _vm.Categories.Select(c => $"{c.Id}:{c.Name}:{c.Color}:{c.Count}"));
+                if (catSignature != _lastCategorySignature)
                 {
-                    _lastCategoryHash = catHash;
+                    _lastCategorySignature = catSignature;
                     RebuildCategoryPanel();
                     RebuildCategoryMenu();
                 }
@@ -447,10 +450,15 @@ namespace StickyMemo.Views
 
         private void Nav_DragLeave(object sender, DragEventArgs e)
         {
-            // On leave, the background is reset to transparent whether or not the border was the
-            // active filter.
+            // On leave, the active filter's border gets its highlight back; any other turns
+            // transparent.
             if (sender is System.Windows.Controls.Border b)
-                b.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
+            {
+                string? filter = b.Tag as string == "__all__" ? "all" : b.Tag as string;
+                b.Background = _vm.SelectedFilter == filter
+                    ? (System.Windows.Media.Brush)FindResource("AccentLightBrush")
+                    : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
+            }
         }
 
         private void FilterAll_Click(object sender, MouseButtonEventArgs e)
@@ -600,6 +608,7 @@ namespace StickyMemo.Views
                 note.CategoryId = catId;
                 note.UpdatedAt  = DateTime.Now;
                 DatabaseService.Instance.SaveNote(note);
+                NoteChangedFromList?.Invoke(note);
                 RefreshAll();
 
                 // A category that was deleted in the meantime gives an empty name.
@@ -760,9 +769,11 @@ namespace StickyMemo.Views
 
         private void Ctx_Archive_Click(object sender, RoutedEventArgs e)
         {
-            // Archiving also hides the note on screen.
+            // Archiving also hides the note on screen: its open window closes, as on delete.
+            var ids = new List<string>();
             ApplyToSelected(n => { n.ArchivedAt = DateTime.Now; n.IsVisible = false; n.UpdatedAt = DateTime.Now;
-                DatabaseService.Instance.SaveNote(n); });
+                DatabaseService.Instance.SaveNote(n); ids.Add(n.Id); });
+            NotesDeletedFromList?.Invoke(ids);  // 열린 창 닫기
         }
 
         private void Ctx_Delete_Click(object sender, RoutedEventArgs e)

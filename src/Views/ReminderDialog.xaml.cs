@@ -62,12 +62,13 @@ public partial class ReminderDialog : Window
             default: target = now.AddMinutes(5); break;
         }
 
+        // Presets round up to the 5-minute grid, so one never rings before the time it names:
+        // "5m" at 10:03 lands on 10:10, at 10:04:50 on 10:10, and 23:58 on the next day's 00:00.
+        long grid = TimeSpan.FromMinutes(5).Ticks;
+        target = new DateTime((target.Ticks + grid - 1) / grid * grid);
         ReminderDate.SelectedDate = target.Date;
-        // Presets snap down to the 5-minute grid, so "5m" at 10:03 lands on 10:05 and at 10:07 on
-        // 10:10.
-        int minuteRounded = (target.Minute / 5) * 5;
         HourCombo.SelectedIndex = target.Hour;
-        MinuteCombo.SelectedIndex = minuteRounded / 5;
+        MinuteCombo.SelectedIndex = target.Minute / 5;
         UpdatePreview();
     }
 

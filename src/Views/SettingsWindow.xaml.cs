@@ -862,9 +862,19 @@ public partial class SettingsWindow : Window
         if (WpfMessageBox.Show(LocalizationService.T("Confirm.Reset"), LocalizationService.T("App.Name"),
             WpfMessageBoxButton.YesNo, WpfMessageBoxImage.Question) != MessageBoxResult.Yes) return;
 
-        // Saves a fresh AppSettings, so every stored field returns to its default. This includes
-        // the online account and the app lock. Auto-start is then synced to the default value.
-        var s = new AppSettings();
+        // Saves a fresh AppSettings, so every stored field returns to its default, except the
+        // online account, the app lock and the per-user records (favourite friends, send history,
+        // the guide seen). Auto-start is then synced to the default value.
+        var old = SettingsService.Instance.Load();
+        var s = new AppSettings
+        {
+            OnlineEnabled = old.OnlineEnabled, OnlineServerUrl = old.OnlineServerUrl, OnlineToken = old.OnlineToken,
+            OnlineUserId = old.OnlineUserId, OnlineNickname = old.OnlineNickname,
+            OnlineFriendCode = old.OnlineFriendCode, OnlineEmail = old.OnlineEmail,
+            AppLockHash = old.AppLockHash, AppLockSalt = old.AppLockSalt,
+            LastSentFriendCode = old.LastSentFriendCode, FavoriteFriends = old.FavoriteFriends,
+            FriendLastSent = old.FriendLastSent, GuideShown = old.GuideShown,
+        };
         SettingsService.Instance.Save(s);
         SettingsService.Instance.UpdateAutoStart(s.AutoStart);
         _backupPath = "";
@@ -1002,17 +1012,19 @@ public partial class SettingsWindow : Window
                 if (Directory.Exists(restoreDir)) Directory.Delete(restoreDir, true);
                 System.IO.Compression.ZipFile.ExtractToDirectory(dlg.FileName, restoreDir);
                 var restored = Path.Combine(restoreDir, "stickymemo.db");
-                // An archive without "stickymemo.db" at its root changes nothing and shows no
-                // message.
+                // An archive without "stickymemo.db" at its root changes nothing.
                 if (File.Exists(restored))
                 {
-                    // Overwrites the live database file. The message asks for a restart to pick up
-                    // the restored data.
+                    // Overwrites the live database file, then restarts at once, so no open note
+                    // writes its old state over the restored rows.
                     File.Copy(restored, DatabaseService.Instance.DbPath, true);
                     Directory.Delete(restoreDir, true);
-                    WpfMessageBox.Show("✓ " + LocalizationService.T("Common.Restart"),
-                        LocalizationService.T("App.Name"),
-                        WpfMessageBoxButton.OK, WpfMessageBoxImage.Information);
+                    (System.Windows.Application.Current as App)?.RestartApp();
+                }
+                else
+                {
+                    WpfMessageBox.Show("✗ 백업에 stickymemo.db가 없습니다.", LocalizationService.T("App.Name"),
+                        WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)

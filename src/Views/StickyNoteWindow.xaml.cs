@@ -527,6 +527,9 @@ public partial class StickyNoteWindow : Window
             case "Color":
                 ApplyTextColors();
                 break;
+            case "CategoryId":
+                LoadCategory();
+                break;
             case "Opacity":
                 RootBorder.Opacity = _vm.Opacity;
                 break;
