@@ -41,7 +41,7 @@ public partial class CategoryDialog : Window
             {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Margin = new Thickness(0, 0, 6, 6),
                 Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(c)),
-                BorderBrush = Brushes.Black, Cursor = Cursors.Hand, Tag = c,
+                BorderBrush = (Brush)FindResource("PanelForeground"), Cursor = Cursors.Hand, Tag = c,
             };
             swatch.MouseLeftButtonUp += (_, _) => { _color = c; MarkColor(); };
             ColorPanel.Children.Add(swatch);

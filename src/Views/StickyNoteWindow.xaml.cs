@@ -615,11 +615,16 @@ public partial class StickyNoteWindow : Window
 
         FindTextBox.Foreground = textBrush;
         FindTextBox.CaretBrush = caretBrush;
+        // Text with no colour of its own (the link hint, the mini badges) follows the note, not the
+        // system window text.
+        Foreground = textBrush;
 
         FoldIcon.Foreground = iconBrush;
         CloseIcon.Foreground = iconBrush;
         PinIcon.Foreground = iconBrush;
         LockIcon.Foreground = iconBrush;
+        FindPrevIcon.Foreground = iconBrush;
+        FindNextIcon.Foreground = iconBrush;
 
         DateLabel.Foreground = subBrush;
         CharCount.Foreground = subBrush;
