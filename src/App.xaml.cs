@@ -263,7 +263,7 @@ public partial class App : System.Windows.Application
                     "업데이트", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
                 {
                     var ok = await UpdateService.Instance.DownloadAndApplyUpdateAsync();
-                    if (ok) Shutdown();
+                    if (ok) RestartApp();
                     else System.Windows.MessageBox.Show("업데이트 다운로드에 실패했습니다.", "업데이트 실패",
                         System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                 }
@@ -963,7 +963,7 @@ public partial class App : System.Windows.Application
             if (settingsCheck.OnlineEnabled && !string.IsNullOrEmpty(settingsCheck.OnlineToken))
                 ShowFriendsWindow();
         };
-        settings.UpdateRequested += () => Shutdown();
+        settings.UpdateRequested += () => RestartApp();
         settings.HotkeysChanged += () =>
         {
             try { _hotkeyService?.ApplyFromSettings(); } catch (Exception) { }
@@ -1375,6 +1375,9 @@ public partial class App : System.Windows.Application
     {
         if (!settings.OnlineEnabled || string.IsNullOrEmpty(settings.OnlineToken))
         {
+            // Signed out: the service drops the token too, so nothing (scheduled sends included)
+            // goes on as that account.
+            OnlineService.Instance.Configure(settings.OnlineServerUrl, "");
             _pollTimer?.Stop();
             if (_onlineInitialized)
             {
@@ -1559,7 +1562,7 @@ public partial class App : System.Windows.Application
 
         string plainBody;
         string? richBody = null;
-        string headerText = $"💌 {memo.SenderNickname}에게 받음 {memo.SentAt:HH:mm}";
+        string headerText = $"💌 {memo.SenderNickname}에게 받음 {memo.SentAt.ToLocalTime():HH:mm}";
         if (!string.IsNullOrEmpty(memo.ContentRich))
         {
             plainBody = memo.Content;

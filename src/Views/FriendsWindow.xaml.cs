@@ -628,8 +628,7 @@ public partial class FriendsWindow : Window
         {
             _isDragging = true;
             var data = new System.Windows.DataObject();
-            // Both formats are set. Drop targets that check "FriendCode" first add only that one
-            // code, which ignores the rest of a multi-selection.
+            // Both formats are set: the dragged card's code and every selected code.
             data.SetData("FriendCode", friend.FriendCode);
             // 다중 선택 시 모두 전달
             var codes = FriendList.SelectedItems.OfType<Friend>().Select(f => f.FriendCode).ToArray();
@@ -651,13 +650,12 @@ public partial class FriendsWindow : Window
             _requests = await OnlineService.Instance.GetFriendRequestsAsync();
             _folders = DatabaseService.Instance.GetFriendFolders();
             _workspaces = await OnlineService.Instance.GetMyWorkspacesAsync();
-            // Only a workspace filter reloads the detail here. A group filter keeps the cached
-            // detail, so department views stay stale until something reselects them.
-            if (_selectedFilter.StartsWith("workspace:"))
-            {
-                var wsId = _selectedFilter["workspace:".Length..];
+            // A workspace or department (group:{wsId}:{groupId}) filter reloads its workspace's
+            // detail, so both views follow the server.
+            var wsId = _selectedFilter.StartsWith("workspace:") ? _selectedFilter["workspace:".Length..]
+                : _selectedFilter.StartsWith("group:") ? _selectedFilter["group:".Length..].Split(':')[0] : null;
+            if (wsId != null)
                 _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(wsId);
-            }
             UpdateUI();
         }
         catch { }
@@ -668,8 +666,8 @@ public partial class FriendsWindow : Window
         var onlineCount = _allFriends.Count(f => f.IsOnline);
         var settings = SettingsService.Instance.Load();
         var favCount = _allFriends.Count(f => settings.FavoriteFriends.Contains(f.FriendCode));
-        // "Recent" means a memo sent within the last 7 days of local time. The recent tab itself
-        // lists everyone ever sent to, so its count and its contents can differ.
+        // "Recent" means a memo sent within the last 7 days of local time, in the count and in the
+        // recent tab's list alike.
         var recentCount = _allFriends.Count(f =>
             settings.FriendLastSent.TryGetValue(f.FriendCode, out var t) && (DateTime.Now - t).TotalDays < 7);
 
@@ -1198,14 +1196,15 @@ public partial class FriendsWindow : Window
     {
         var menu = new System.Windows.Controls.ContextMenu();
         var sendAll = new System.Windows.Controls.MenuItem { Header = "📝 이 부서 전체에 메모 보내기" };
-        sendAll.Click += (_, _) =>
+        sendAll.Click += async (_, _) =>
         {
-            // Uses the detail cached when the menu opened, not a fresh fetch. Recipients are
-            // therefore whoever was loaded then.
-            if (_currentWorkspaceDetail == null) return;
+            // Fetches the detail again at click time, because membership may have changed since
+            // the menu opened.
+            var detail = await OnlineService.Instance.GetWorkspaceDetailAsync(workspaceId);
+            if (detail == null) return;
             var mySetting = SettingsService.Instance.Load();
             var myCode = mySetting.OnlineFriendCode;
-            var recipients = _currentWorkspaceDetail.Members
+            var recipients = detail.Members
                 .Where(m => m.GroupId == grp.Id && m.FriendCode != myCode)
                 .Select(m => new Friend
                 {
@@ -1270,10 +1269,11 @@ public partial class FriendsWindow : Window
         {
             var detail = await OnlineService.Instance.GetWorkspaceDetailAsync(ws.Id);
             if (detail == null || detail.Members.Count == 0) return;
-            // Unlike the other workspace send paths, this one does not exclude the user's own
-            // code, and it also sends when the list ends up empty.
+            // As on the other workspace send paths, the user's own code is excluded, and an
+            // empty list sends nothing.
+            var myCode = SettingsService.Instance.Load().OnlineFriendCode;
             var recipients = detail.Members
-                .Where(m => m.UserId != null)
+                .Where(m => m.UserId != null && m.FriendCode != myCode)
                 .Select(m => new Friend
                 {
                     Id = m.UserId!,
@@ -1282,7 +1282,7 @@ public partial class FriendsWindow : Window
                     IsOnline = false
                 })
                 .ToList();
-            SendMemoToFriends?.Invoke(recipients);
+            if (recipients.Count > 0) SendMemoToFriends?.Invoke(recipients);
         };
         menu.Items.Add(sendAll);
         var invite = new System.Windows.Controls.MenuItem { Header = "🔗 이 워크스페이스로 초대 링크 만들기" };
@@ -1614,7 +1614,7 @@ public partial class FriendsWindow : Window
         else if (_selectedFilter == "favorites")
             src = src.Where(f => favSet.Contains(f.FriendCode));
         else if (_selectedFilter == "recent")
-            src = src.Where(f => lastSent.ContainsKey(f.FriendCode))
+            src = src.Where(f => lastSent.TryGetValue(f.FriendCode, out var t) && (DateTime.Now - t).TotalDays < 7)
                      .OrderByDescending(f => lastSent[f.FriendCode]);
         else if (_selectedFilter.StartsWith("folder:"))
         {
@@ -2119,27 +2119,12 @@ public partial class FriendsWindow : Window
 
     private void OnFolderDrop(string folderId, System.Windows.DragEventArgs e)
     {
-        // The single code is checked first and wins. A drag always sets both formats, so a
-        // multi-select drop adds only the primary card.
-        if (e.Data.GetDataPresent("FriendCode"))
-        {
-            var code = e.Data.GetData("FriendCode") as string;
-            if (code != null)
-            {
-                DatabaseService.Instance.AddFriendToFolder(folderId, code);
-                UpdateUI();
-                return;
-            }
-        }
-        if (e.Data.GetDataPresent("FriendCodes"))
-        {
-            var codes = e.Data.GetData("FriendCodes") as string[];
-            if (codes != null)
-            {
-                foreach (var c in codes) DatabaseService.Instance.AddFriendToFolder(folderId, c);
-                UpdateUI();
-            }
-        }
+        // Every selected friend is added, along with the dragged card itself.
+        var codes = new HashSet<string>(e.Data.GetData("FriendCodes") as string[] ?? []);
+        if (e.Data.GetData("FriendCode") is string code) codes.Add(code);
+        if (codes.Count == 0) return;
+        foreach (var c in codes) DatabaseService.Instance.AddFriendToFolder(folderId, c);
+        UpdateUI();
     }
 
     // ===== P2P actions =====
@@ -2223,9 +2208,10 @@ public partial class FriendsWindow : Window
     {
         if (sender is Button btn && btn.Tag is string code)
         {
-            // The result is ignored and the list is refreshed either way, so a failed accept just
-            // leaves the request on screen.
-            await OnlineService.Instance.AcceptFriendRequestAsync(code);
+            // The list is refreshed either way; a failed accept leaves the request on screen and
+            // says so.
+            if (!await OnlineService.Instance.AcceptFriendRequestAsync(code))
+                MessageBox.Show("친구 요청을 수락하지 못했습니다.", "수락 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
             await RefreshAll();
         }
     }
@@ -2635,10 +2621,10 @@ public partial class FriendsWindow : Window
             if (MessageBox.Show($"'{friend.Nickname}'님을 친구에서 삭제하시겠습니까?",
                 "친구 삭제", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                // Local folder memberships are removed whatever the server returned, so a failed
-                // delete still takes the friend out of every folder.
-                await OnlineService.Instance.DeleteFriendAsync(friend.FriendCode);
-                DatabaseService.Instance.RemoveFriendFromAllFolders(friend.FriendCode);
+                // Local folder memberships are removed only once the server has deleted the friend.
+                if (await OnlineService.Instance.DeleteFriendAsync(friend.FriendCode))
+                    DatabaseService.Instance.RemoveFriendFromAllFolders(friend.FriendCode);
+                else MessageBox.Show("친구를 삭제하지 못했습니다.", "삭제 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
                 await RefreshAll();
             }
         };
@@ -2650,8 +2636,9 @@ public partial class FriendsWindow : Window
             if (MessageBox.Show($"'{friend.Nickname}'님을 차단하시겠습니까?\n차단 시 친구에서도 삭제됩니다.",
                 "차단", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                await OnlineService.Instance.BlockUserAsync(friend.FriendCode);
-                DatabaseService.Instance.RemoveFriendFromAllFolders(friend.FriendCode);
+                if (await OnlineService.Instance.BlockUserAsync(friend.FriendCode))
+                    DatabaseService.Instance.RemoveFriendFromAllFolders(friend.FriendCode);
+                else MessageBox.Show("차단하지 못했습니다.", "차단 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
                 await RefreshAll();
             }
         };

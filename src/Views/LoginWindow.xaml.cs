@@ -37,8 +37,8 @@ public partial class LoginWindow : Window
     private void Password_KeyDown(object sender, KeyEventArgs e)
     {
         // Reuses the submit path, so Enter in the password box runs the same checks and server
-        // call as the button.
-        if (e.Key == Key.Enter) Submit_Click(sender, e);
+        // call as the button, and does nothing while the button is disabled.
+        if (e.Key == Key.Enter && BtnSubmit.IsEnabled) Submit_Click(sender, e);
     }
 
     private async void Submit_Click(object sender, RoutedEventArgs e)

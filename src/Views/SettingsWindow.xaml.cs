@@ -361,9 +361,10 @@ public partial class SettingsWindow : Window
         var dialog = new TextPromptDialog(LocalizationService.T("Settings.Friends.RenamePrompt"), s.OnlineNickname) { Owner = this };
         if (!(dialog.ShowDialog() ?? false)) return;
         var newNick = (dialog.Value ?? "").Trim();
-        // Nicknames must be 1 to 20 characters after trimming. Anything else is dropped without a
-        // message.
-        if (string.IsNullOrEmpty(newNick) || newNick.Length > 20) return;
+        // Nicknames must be 1 to 20 characters after trimming. An empty one is dropped; a longer
+        // one, like a failed call below, is told.
+        if (string.IsNullOrEmpty(newNick)) return;
+        if (newNick.Length > 20) { ShowToast("✗ " + LocalizationService.T("Settings.Friends.RenamePrompt")); return; }
 
         // The local nickname is changed only after the server call reports success.
         bool ok = await OnlineService.Instance.UpdateNicknameAsync(newNick);
@@ -376,6 +377,7 @@ public partial class SettingsWindow : Window
             ShowToast("✓");
             SettingsChanged?.Invoke();
         }
+        else ShowToast("✗");
     }
 
     private void OnlineConnect_Click(object sender, RoutedEventArgs e)

@@ -526,9 +526,14 @@ io.on('connection', (socket) => {
   sockets.set(u.id, (sockets.get(u.id) || 0) + 1);
   if (!wasOnline) statusChanged(u);
   socket.on('disconnect', () => {
-    sockets.set(u.id, sockets.get(u.id) - 1);
+    const left = sockets.get(u.id) - 1;
+    sockets.set(u.id, left);
     u.lastSeen = now();
-    if (!isOnline(u)) statusChanged(u);
+    // The last socket gone means the program quit: offline at once, whatever the last heartbeat.
+    if (left === 0) {
+      u.lastHeartbeat = 0;
+      statusChanged(u);
+    }
   });
 });
 

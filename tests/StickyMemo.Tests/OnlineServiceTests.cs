@@ -189,13 +189,16 @@ public class OnlineServiceTests
     }
 
     [Fact]
-    public async Task SocketConnectsWithTheToken_AndTheFriendSeesThePresence_AWrongTokenIsRefused()
+    public async Task SocketConnectsWithTheToken_TheFriendSeesThePresenceUntilItCloses_AWrongTokenIsRefused()
     {
         var (a, b) = await Friends();
         try
         {
             await Online.ConnectSocketAsync().WaitAsync(TimeSpan.FromSeconds(20));
             Assert.True(Online.IsConnected);
+            // As the program does after connecting; the heartbeat must not keep b online once its
+            // socket is gone.
+            Assert.True(await Online.HeartbeatAsync());
             SignIn(a);
             Assert.True(Assert.Single(await Online.GetFriendsAsync()).IsOnline);
 
