@@ -700,8 +700,8 @@ namespace StickyMemo.Views
 
         #region Drag & Drop Files
 
-        // Set while this note's RichTextBox is the drag source: GiveFeedback is raised on the
-        // source after every DragOver, which clears it first.
+        // Set while this note's RichTextBox is the drag source: (Preview)GiveFeedback is raised on
+        // the source after every DragOver, which clears it first.
         private bool _ownTextDrag;
 
         private void ContentRtb_GiveFeedback(object sender, System.Windows.GiveFeedbackEventArgs e) => _ownTextDrag = true;
