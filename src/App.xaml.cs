@@ -50,8 +50,10 @@ public partial class App : System.Windows.Application
 
         if (!createdNew)
         {
-            System.Windows.MessageBox.Show("StickyMemo가 이미 실행 중입니다.", "StickyMemo",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            // A stickymemo:// link opened while the app runs is handed to the running instance.
+            if (!ForwardUrlSchemeArgs(e.Args))
+                System.Windows.MessageBox.Show("StickyMemo가 이미 실행 중입니다.", "StickyMemo",
+                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             Shutdown();
             return;
         }
@@ -131,6 +133,7 @@ public partial class App : System.Windows.Application
 
         InitializeOnlineService(startSettings);
 
+        ListenForUrlSchemeArgs();
         HandleUrlSchemeArgs(e.Args);
 
         if (startSettings.AutoUpdateEnabled)
@@ -227,7 +230,10 @@ public partial class App : System.Windows.Application
             settings.LastBackupTime = DateTime.Now.ToString("o");
             SettingsService.Instance.Save(settings);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _trayIcon?.ShowBalloonTip(5000, "StickyMemo", "자동 백업 실패: " + ex.Message, System.Windows.Forms.ToolTipIcon.Warning);
+        }
     }
 
     private void SetupTray()
@@ -1790,6 +1796,42 @@ public partial class App : System.Windows.Application
             "그룹 송신 준비", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
     }
 
+    private static readonly string UrlSchemePipeName = "StickyMemo_UrlScheme_" + Environment.UserName;
+
+    private static bool ForwardUrlSchemeArgs(string[] args)
+    {
+        if (args.Length == 0) return false;
+        try
+        {
+            using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", UrlSchemePipeName, System.IO.Pipes.PipeDirection.Out);
+            pipe.Connect(3000);
+            using var writer = new StreamWriter(pipe);
+            writer.WriteLine(args[0]);
+            return true;
+        }
+        catch (Exception) { return false; }
+    }
+
+    private void ListenForUrlSchemeArgs()
+    {
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                try
+                {
+                    using var pipe = new System.IO.Pipes.NamedPipeServerStream(UrlSchemePipeName, System.IO.Pipes.PipeDirection.In);
+                    await pipe.WaitForConnectionAsync();
+                    using var reader = new StreamReader(pipe);
+                    var arg = await reader.ReadLineAsync();
+                    if (!string.IsNullOrEmpty(arg))
+                        _ = Dispatcher.BeginInvoke(() => HandleUrlSchemeArgs([arg]));
+                }
+                catch (Exception) { await Task.Delay(1000); }
+            }
+        });
+    }
+
     private void HandleUrlSchemeArgs(string[] args)
     {
         if (args.Length == 0) return;
@@ -1979,6 +2021,13 @@ public partial class App : System.Windows.Application
             win.UpdateSendProgress($"{targets.Count}명에게 전송 중...", $"{i + 1}/{targets.Count} {t.Nickname}");
             var (ok, _) = await OnlineService.Instance.SendMemoAsync(t.FriendCode, note);
             if (ok) success++; else { fail++; failedNames.Add(t.Nickname); }
+        }
+        if (success == 0)
+        {
+            win.HideSendOverlay();
+            System.Windows.MessageBox.Show($"{fail}명 전송 실패: {string.Join(", ", failedNames)}", "전송 실패",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            return;
         }
         note.IsSent = true;
         note.UpdatedAt = DateTime.Now;

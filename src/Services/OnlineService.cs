@@ -576,7 +576,7 @@ public class OnlineService : IDisposable
 
     /// <summary>
     /// 이미지를 최적화합니다.
-    /// - 최대 1920px 리사이즈 후 JPEG 인코딩
+    /// - 최대 1920px 리사이즈 후 원래 형식(JPEG, PNG, BMP)으로 인코딩, 그 외 형식은 원본 사용
     /// - 작은 이미지이거나 결과가 원본보다 크면 원본 사용
     /// - 예외 시 원본 파일 폴백 반환
     /// </summary>
@@ -607,7 +607,15 @@ public class OnlineService : IDisposable
             var scaled = new System.Windows.Media.Imaging.TransformedBitmap(src,
                 new System.Windows.Media.ScaleTransform(scale, scale));
 
-            var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 85 };
+            // Re-encoded in the file's own format, since it is uploaded under its own name.
+            System.Windows.Media.Imaging.BitmapEncoder? encoder = Path.GetExtension(filePath).ToLowerInvariant() switch
+            {
+                ".jpg" or ".jpeg" => new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 85 },
+                ".png" => new System.Windows.Media.Imaging.PngBitmapEncoder(),
+                ".bmp" => new System.Windows.Media.Imaging.BmpBitmapEncoder(),
+                _ => null
+            };
+            if (encoder == null) return File.ReadAllBytes(filePath);
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(scaled));
 
             using var ms = new MemoryStream();
@@ -651,7 +659,10 @@ public class OnlineService : IDisposable
                 }
 
                 var url = att.FileUrl.StartsWith("http") ? att.FileUrl : $"{_serverUrl}{att.FileUrl}";
-                var data = await _http.GetByteArrayAsync(url);
+                // The session token goes only to the memo server; a file on another host is fetched without it.
+                using var plain = Uri.Compare(new Uri(url), new Uri(_serverUrl), UriComponents.SchemeAndServer,
+                    UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0 ? null : new HttpClient();
+                var data = await (plain ?? _http).GetByteArrayAsync(url);
                 await File.WriteAllBytesAsync(path, data);
                 LogMessage?.Invoke($"[Download] {att.FileName} ({data.Length / 1024}KB)");
             }

@@ -39,8 +39,8 @@ public partial class StickyNoteWindow : System.Windows.Window
             {
                 using var ms = new MemoryStream(Encoding.UTF8.GetBytes(_vm.ContentRich));
                 // A root element that is not a FlowDocument is ignored, and the plain document is
-                // kept.
-                if (XamlReader.Load(ms) is FlowDocument loaded)
+                // kept. The content may come from another user, so the restrictive reader loads it.
+                if (XamlReader.Load(ms, true) is FlowDocument loaded)
                     document = loaded;
             }
             catch (Exception)

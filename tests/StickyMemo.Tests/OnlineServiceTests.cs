@@ -122,6 +122,26 @@ public class OnlineServiceTests
         await Online.DownloadAttachmentsAsync(localId, memo.Attachments);
         Assert.Equal("step one", File.ReadAllText(Path.Combine(attachments, localId, "plan.txt")));
 
+        // A file kept on another host is fetched without the session token.
+        var other = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        other.Start();
+        var head = Task.Run(async () =>
+        {
+            using var client = await other.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[8192];
+            var text = "";
+            for (int n; !text.Contains("\r\n\r\n") && (n = await stream.ReadAsync(buffer)) > 0;)
+                text += System.Text.Encoding.ASCII.GetString(buffer, 0, n);
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 4\r\nConnection: close\r\n\r\nnote"u8.ToArray());
+            return text;
+        });
+        var elsewhere = new SharedAttachment { FileName = "elsewhere.txt", FileUrl = $"http://{other.LocalEndpoint}/elsewhere.txt" };
+        await Online.DownloadAttachmentsAsync(localId, [elsewhere]);
+        other.Stop();
+        Assert.Equal("note", File.ReadAllText(Path.Combine(attachments, localId, "elsewhere.txt")));
+        Assert.DoesNotContain("Authorization", await head, StringComparison.OrdinalIgnoreCase);
+
         await Online.ConfirmReceivedAsync(memo.Id);
         Assert.Equal("second", Assert.Single(await Online.GetPendingMemosAsync()).Content);
         await Online.ConfirmReceivedBulkAsync(pending.Select(m => m.Id).ToList());
