@@ -158,7 +158,7 @@ namespace StickyMemo.ViewModels
                 {
                     Id = n.Id,
                     Title = string.IsNullOrWhiteSpace(n.Title) ? "(제목 없음)" : n.Title,
-                    Preview = BuildPreview(n.Content, SearchQuery),
+                    Preview = BuildPreview(n.Content, SearchQuery.Trim()),
                     Color = n.Color,
                     CategoryName = cat?.Name ?? "",
                     CategoryColor = cat?.Color ?? "Transparent",

@@ -535,7 +535,9 @@ public partial class FriendsWindow : Window
         if (e.Key == System.Windows.Input.Key.Escape)
         {
             // Escape first clears the selection and closes the window only on a second press.
-            // SearchBox_KeyDown runs later, because this is a Preview handler.
+            // In a search box with text it is left unhandled, so SearchBox_KeyDown clears the search.
+            if (SearchBox.IsKeyboardFocusWithin && !string.IsNullOrEmpty(SearchBox.Text))
+                return;
             if (FriendList.SelectedItems.Count > 0)
                 FriendList.UnselectAll();
             else
@@ -643,7 +645,7 @@ public partial class FriendsWindow : Window
     private async Task RefreshAll()
     {
         // A failure at any step leaves the earlier fields updated and skips UpdateUI. The list on
-        // screen keeps its previous state without a message.
+        // screen keeps its previous state, and a toast tells of the failure.
         try
         {
             _allFriends = await OnlineService.Instance.GetFriendsAsync();
@@ -658,7 +660,7 @@ public partial class FriendsWindow : Window
                 _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(wsId);
             UpdateUI();
         }
-        catch { }
+        catch (Exception ex) { ShowToast("✗ " + ex.Message); }
     }
 
     private void UpdateUI()

@@ -923,7 +923,7 @@ public partial class SettingsWindow : Window
                 {
                     BtnCheckUpdate.Content = "0%";
                     TxtUpdateStatus.Text = "0%";
-                    UpdateService.Instance.DownloadProgress += percent =>
+                    Action<int> onProgress = percent =>
                     {
                         // Progress updates are marshalled with BeginInvoke, so the controls are
                         // touched only on the UI thread, whichever thread reports progress.
@@ -934,7 +934,10 @@ public partial class SettingsWindow : Window
                         });
                     };
 
+                    // The service is shared, so the handler is removed once this download ends.
+                    UpdateService.Instance.DownloadProgress += onProgress;
                     bool ok = await UpdateService.Instance.DownloadAndApplyUpdateAsync();
+                    UpdateService.Instance.DownloadProgress -= onProgress;
                     if (ok)
                     {
                         TxtUpdateStatus.Text = "✓";
