@@ -111,7 +111,7 @@ public partial class NoteViewModel : ObservableObject
     private void SetColor(string color) => Color = color;
 
     [RelayCommand]
-    private void Delete() => DatabaseService.Instance.SoftDeleteNote(Model.Id);
+    private void Delete() => RequestDelete();
 
     [RelayCommand]
     private void Archive()

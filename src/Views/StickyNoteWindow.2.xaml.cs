@@ -168,11 +168,14 @@ namespace StickyMemo.Views
         private const double MinVisibleMargin = 24.0;
         /// <summary>
         /// Picks the monitor containing the point and returns its working area, which excludes the
-        /// taskbar. The coordinates are truncated to integers for the Forms API.
+        /// taskbar. The Forms API works in device pixels, so the point goes in and the area comes
+        /// back through this window's DPI scale, truncated to integers on the way in.
         /// </summary>
-        private static System.Drawing.Rectangle GetWorkAreaAt(double x, double y)
+        private Rect GetWorkAreaAt(double x, double y)
         {
-            return System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)x, (int)y)).WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            var wa = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)(x * dpi.DpiScaleX), (int)(y * dpi.DpiScaleY))).WorkingArea;
+            return new Rect(wa.Left / dpi.DpiScaleX, wa.Top / dpi.DpiScaleY, wa.Width / dpi.DpiScaleX, wa.Height / dpi.DpiScaleY);
         }
         private void ClampToWorkArea(ref double left, ref double top)
         {

@@ -21,6 +21,9 @@ namespace StickyMemo.Views
     {
         #region Public APIs for StackManager
 
+        private (System.Windows.Media.Brush Brush, Thickness Thickness) _frontFlashOriginal;
+        private System.Windows.Media.Brush? _frontFlashBrush;
+
         public void BringToFrontFlash()
         {
             // The pinned state is captured so that topmost can be restored after the flash.
@@ -28,10 +31,11 @@ namespace StickyMemo.Views
             Topmost = true;
             Activate();
 
-            // 최소 테두리 깜빡임만 제공
-            var originalBrush = RootBorder.BorderBrush;
-            var originalThickness = RootBorder.BorderThickness;
-            var flashBrush = new System.Windows.Media.SolidColorBrush(
+            // 최소 테두리 깜빡임만 제공. A flash started while another runs keeps the first one's
+            // originals, and only the latest flash restores them.
+            if (_frontFlashBrush == null) _frontFlashOriginal = (RootBorder.BorderBrush, RootBorder.BorderThickness);
+            var (originalBrush, originalThickness) = _frontFlashOriginal;
+            var flashBrush = _frontFlashBrush = new System.Windows.Media.SolidColorBrush(
                 (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#1976D2")!);
             RootBorder.BorderBrush = flashBrush;
             RootBorder.BorderThickness = new Thickness(3);
@@ -45,8 +49,12 @@ namespace StickyMemo.Views
             };
             fadeAnim.Completed += (_, __) =>
             {
-                RootBorder.BorderBrush = originalBrush;
-                RootBorder.BorderThickness = originalThickness;
+                if (_frontFlashBrush == flashBrush)
+                {
+                    _frontFlashBrush = null;
+                    RootBorder.BorderBrush = originalBrush;
+                    RootBorder.BorderThickness = originalThickness;
+                }
                 Topmost = originalTopmost;
             };
             flashBrush.BeginAnimation(System.Windows.Media.Brush.OpacityProperty, fadeAnim);
@@ -665,12 +673,13 @@ namespace StickyMemo.Views
             // dragged.
             if (msg == WM_NCHITTEST && !_vm.IsFolded && ResizeMode == ResizeMode.CanResizeWithGrip)
             {
-                // lParam carries screen coordinates as two signed 16-bit halves. The short casts
-                // keep negative values on monitors left of or above the primary one. The point is
-                // then mapped into window coordinates.
+                // lParam carries screen coordinates as two signed 16-bit halves. It is read as 64
+                // bits, which a 64-bit lParam always fits, and the short casts keep negative values
+                // on monitors left of or above the primary one. The point is then mapped into
+                // window coordinates.
                 var screenPt = PointFromScreen(new System.Windows.Point(
-                    (short)(lParam.ToInt32() & 0xFFFF),
-                    (short)(lParam.ToInt32() >> 16)));
+                    (short)(lParam.ToInt64() & 0xFFFF),
+                    (short)(lParam.ToInt64() >> 16)));
                 double w = ActualWidth;
                 double h = ActualHeight;
                 // Six-unit bands along each edge count as resize borders. Corners are tested

@@ -749,14 +749,15 @@ public partial class StickyNoteWindow : System.Windows.Window
         if (blocks.Count == 0) return;
 
         var doc = ContentTextBox.Document;
-        // When the caret is not inside a paragraph, the blocks go after the last block.
+        // When the caret is not inside a paragraph, the blocks go after the last block. They join
+        // the caret block's own collection, a list item's or section's when it sits in one.
         var caretBlock = ContentTextBox.CaretPosition.Paragraph ?? doc.Blocks.LastBlock;
 
         if (caretBlock is not null)
         {
             foreach (var block in blocks)
             {
-                doc.Blocks.InsertAfter(caretBlock, block);
+                caretBlock.SiblingBlocks!.InsertAfter(caretBlock, block);
                 // The anchor advances after each insert, so the blocks keep their parsed order.
                 caretBlock = block;
             }
@@ -772,7 +773,7 @@ public partial class StickyNoteWindow : System.Windows.Window
         if (last is not Paragraph && last.NextBlock is null)
         {
             var blockTail = new Paragraph();
-            doc.Blocks.InsertAfter(last, blockTail);
+            last.SiblingBlocks!.InsertAfter(last, blockTail);
             ContentTextBox.CaretPosition = blockTail.ContentStart;
         }
         else

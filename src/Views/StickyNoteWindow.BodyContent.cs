@@ -306,8 +306,12 @@ public partial class StickyNoteWindow
     // ══════════════════════════════════════════════════════════
     // 오버레이 표시
     // ══════════════════════════════════════════════════════════
+    private System.Windows.Threading.DispatcherTimer? _sendCompleteTimer;
+
     public void ShowSendOverlay(string text, string icon = "✈")
     {
+        // A success banner still showing or fading is cut short first, so it can't hide this one.
+        HideSendOverlay();
         SendOverlayIcon.Text = icon;
         SendOverlayText.Text = text;
         SendOverlayProgress.Text = "";
@@ -341,7 +345,8 @@ public partial class StickyNoteWindow
         SendOverlay.Visibility = Visibility.Visible;
 
         // The success banner stays for 1.5 s, then fades out over 300 ms.
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };
+        _sendCompleteTimer?.Stop();
+        var timer = _sendCompleteTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };
         timer.Tick += (_, _) =>
         {
             // Stopping on the first tick makes the timer fire once only.
@@ -364,7 +369,10 @@ public partial class StickyNoteWindow
     public void HideSendOverlay()
     {
         // This hides the banner at once without the fade and resets the colour to blue, so it can
-        // cut short a pending success banner.
+        // cut short a pending success banner: its timer and fade are stopped.
+        _sendCompleteTimer?.Stop();
+        SendOverlay.BeginAnimation(OpacityProperty, null);
+        SendOverlay.Opacity = 1;
         SendOverlay.Visibility = Visibility.Collapsed;
         SendOverlay.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xE0, 0x19, 0x76, 0xD2));
     }

@@ -241,10 +241,12 @@ public partial class StickyNoteWindow
             if (bmp == null) return;
 
             var dir = GetAttachmentsFolder();
-            // The date and seconds in the name keep separate pastes apart; two pastes in the same
-            // second share one name and FileMode.Create replaces the first.
-            var fileName = $"clipboard_{DateTime.Now:yyyyMMdd_HHmmss}.png";
-            var dest = Path.Combine(dir, fileName);
+            // The date and seconds in the name keep separate pastes apart, and a second paste in
+            // the same second gets a counter: "clipboard_20250101_142305_2.png".
+            var fileName = $"clipboard_{DateTime.Now:yyyyMMdd_HHmmss}";
+            var dest = Path.Combine(dir, fileName + ".png");
+            for (int n = 2; File.Exists(dest); n++)
+                dest = Path.Combine(dir, $"{fileName}_{n}.png");
 
             // 비트맵 → PNG 파일 저장
             using (var stream = new FileStream(dest, FileMode.Create))

@@ -388,7 +388,8 @@ namespace StickyMemo.Views
                 var para = new Paragraph(container) { Margin = new Thickness(0, 6, 0, 6) };
                 if (caret.Paragraph != null)
                 {
-                    ContentTextBox.Document.Blocks.InsertAfter(caret.Paragraph, para);
+                    // The image joins the caret paragraph's own collection, a list item's or section's when it sits in one.
+                    caret.Paragraph.SiblingBlocks!.InsertAfter(caret.Paragraph, para);
                 }
                 else
                 {

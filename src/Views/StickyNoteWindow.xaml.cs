@@ -439,9 +439,13 @@ public partial class StickyNoteWindow : Window
             RootBorder.BorderBrush = origBrush;
             RootBorder.BorderThickness = origThickness;
             RootBorder.Effect = origEffect;
-            // Left is reset here as well, because a restore can fire after a shake that was
-            // stopped early by a newer flash.
-            Left = origLeft;
+            // Left is reset only after a shake that a newer flash stopped early, whose timer is
+            // then still set; otherwise the note stays where the user may have dragged it.
+            if (_flashShakeTimer != null)
+            {
+                _flashShakeTimer = null;
+                Left = origLeft;
+            }
         };
         restoreTimer.Start();
     }
