@@ -137,7 +137,7 @@ namespace StickyMemo.Views
             {
                 // Movement under 4px on both axes still counts as a click. For example, dx = 3 and
                 // dy = -2 leaves the window in place, while dx = 4 starts the move.
-                if (System.Math.Abs(screenDx) < 4 && System.Math.Abs(screenDy) < 4)
+                if (System.Math.Abs(screenDx) < DragThresholdPx && System.Math.Abs(screenDy) < DragThresholdPx)
                     return;
                 // Once crossed, the threshold stays crossed for the rest of the drag, so small
                 // moves later still follow the pointer.
@@ -285,7 +285,7 @@ namespace StickyMemo.Views
             if (!_hasMovedPastThreshold)
             {
                 // Uses the same 4px click-versus-drag threshold as the title-bar path.
-                if (Math.Abs(dx) < 4 && Math.Abs(dy) < 4) return;
+                if (Math.Abs(dx) < DragThresholdPx && Math.Abs(dy) < DragThresholdPx) return;
                 _hasMovedPastThreshold = true;
             }
 

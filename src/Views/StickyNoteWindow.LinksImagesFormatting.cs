@@ -242,7 +242,7 @@ namespace StickyMemo.Views
                 {
                     _balloonHideTimer = new System.Windows.Threading.DispatcherTimer
                     {
-                        Interval = TimeSpan.FromMilliseconds(2500)
+                        Interval = TimeSpan.FromMilliseconds(BalloonHideAfterMs)
                     };
                     _balloonHideTimer.Tick += (_, _) =>
                     {
@@ -630,12 +630,12 @@ namespace StickyMemo.Views
 
         private void Fmt_SizeUp(object sender, RoutedEventArgs e)
         {
-            AdjustFontSize(2);
+            AdjustFontSize(EditorFontSizeStep);
         }
 
         private void Fmt_SizeDown(object sender, RoutedEventArgs e)
         {
-            AdjustFontSize(-2);
+            AdjustFontSize(-EditorFontSizeStep);
         }
 
         private void Fmt_Color(object? sender, RoutedEventArgs e) =>
@@ -693,7 +693,7 @@ namespace StickyMemo.Views
             // 선택 영역의 현재 글꼴 크기 — 여러 크기가 섞여 있으면 ViewModel 값으로 폴백
             object currentProp = selection.GetPropertyValue(System.Windows.Documents.TextElement.FontSizeProperty);
             double currentSize = currentProp is double d ? d : _vm.FontSize;
-            double newSize = Math.Clamp(currentSize + delta, 8, EditorFontSizeMax);
+            double newSize = Math.Clamp(currentSize + delta, EditorFontSizeMin, EditorFontSizeMax);
 
             if (Math.Abs(newSize - currentSize) < 0.01) return;
 

@@ -237,7 +237,7 @@ public partial class StickyNoteWindow : System.Windows.Window
         {
             _contentSyncTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(350)
+                Interval = TimeSpan.FromMilliseconds(ContentSyncDebounceMs)
             };
             _contentSyncTimer.Tick += OnContentSyncTick;
         }

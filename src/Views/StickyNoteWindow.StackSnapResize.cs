@@ -240,7 +240,7 @@ namespace StickyMemo.Views
                 double overlapRatio = interArea / Math.Min(myArea, otherArea);
                 // Folded notes are thin strips, so they need at least half their area covered
                 // before counting as stacked.
-                double threshold = _vm.IsFolded ? 0.50 : StickyNoteWindow.OverlapRatioUnfolded;
+                double threshold = _vm.IsFolded ? OverlapRatioFolded : OverlapRatioUnfolded;
                 if (overlapRatio < threshold) continue;
 
                 overlapping.Add(other);
@@ -313,7 +313,7 @@ namespace StickyMemo.Views
                 var inter = System.Windows.Rect.Intersect(myRect, otherRect);
                 if (inter.IsEmpty) continue;
                 double ratio = (inter.Width * inter.Height) / Math.Min(myArea, otherRect.Width * otherRect.Height);
-                double threshold = _vm.IsFolded ? 0.50 : StickyNoteWindow.OverlapRatioUnfolded;
+                double threshold = _vm.IsFolded ? OverlapRatioFolded : OverlapRatioUnfolded;
                 if (ratio < threshold) continue;
                 group.Add(other);
             }
@@ -535,7 +535,7 @@ namespace StickyMemo.Views
             (double magnetRange, double magnetVertical) = GetMagnetParams(_miniModeEnabled);
             // A non-positive range turns magnetism off.
             if (magnetRange <= 0) return;
-            double gap = _miniModeEnabled ? 2.0 : 2.0;
+            double gap = _miniModeEnabled ? MiniSnapGap : FoldedSnapGap;
 
             double myWidth = Width;
             double myHeight = Height;
@@ -684,10 +684,10 @@ namespace StickyMemo.Views
                 double h = ActualHeight;
                 // Six-unit bands along each edge count as resize borders. Corners are tested
                 // before plain edges so a point in both bands gets the diagonal resize code.
-                bool left = screenPt.X < 6;
-                bool right = screenPt.X > w - 6;
-                bool top = screenPt.Y < 6;
-                bool bottom = screenPt.Y > h - 6;
+                bool left = screenPt.X < EDGE;
+                bool right = screenPt.X > w - EDGE;
+                bool top = screenPt.Y < EDGE;
+                bool bottom = screenPt.Y > h - EDGE;
 
                 // These are the standard Win32 hit-test codes: 13/14/16/17 for the four corners,
                 // 10 left, 11 right, 15 bottom. Returning them with handled set makes the system
