@@ -271,7 +271,7 @@ namespace StickyMemo.Views
             }
 
             StackCountText.Text = totalStack.ToString();
-            BuildStackPopup(totalStack);
+            UpdateStackTooltip(totalStack);
             BtnStack.Visibility = Visibility.Visible;
         }
 
@@ -322,7 +322,7 @@ namespace StickyMemo.Views
             return group.OrderBy(w => w._vm.Model.Id).ToList();
         }
 
-        private void BuildStackPopup(int totalStack)
+        private void UpdateStackTooltip(int totalStack)
         {
             BtnStack.ToolTip = $"{totalStack}개 겹침 · 클릭하면 목록";
         }
@@ -424,9 +424,9 @@ namespace StickyMemo.Views
                 panel.Children.Add(row);
             }
 
-            var popupSep2 = new Border { Height = 1, Margin = new Thickness(8, 4, 8, 4) };
-            popupSep2.SetResourceReference(Border.BackgroundProperty, "MenuSeparator");
-            panel.Children.Add(popupSep2);
+            var footerSep = new Border { Height = 1, Margin = new Thickness(8, 4, 8, 4) };
+            footerSep.SetResourceReference(Border.BackgroundProperty, "MenuSeparator");
+            panel.Children.Add(footerSep);
 
             var actionBar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(4, 0, 4, 2) };
             var groupRef = group;
@@ -613,8 +613,8 @@ namespace StickyMemo.Views
                     }
                     // When stacking vertically, the left edges are pulled into line, forming a
                     // column.
-                    double paintPull = ComputePull(Math.Abs(myLeft - oLeft), magnetRange);
-                    if (paintPull > bestXPull) { bestXPull = paintPull; bestSnapX = oLeft; }
+                    double xPullAlign = ComputePull(Math.Abs(myLeft - oLeft), magnetRange);
+                    if (xPullAlign > bestXPull) { bestXPull = xPullAlign; bestSnapX = oLeft; }
                 }
             }
 
@@ -677,17 +677,17 @@ namespace StickyMemo.Views
                 // bits, which a 64-bit lParam always fits, and the short casts keep negative values
                 // on monitors left of or above the primary one. The point is then mapped into
                 // window coordinates.
-                var screenPt = PointFromScreen(new System.Windows.Point(
+                var windowPt = PointFromScreen(new System.Windows.Point(
                     (short)(lParam.ToInt64() & 0xFFFF),
                     (short)(lParam.ToInt64() >> 16)));
                 double w = ActualWidth;
                 double h = ActualHeight;
                 // Six-unit bands along each edge count as resize borders. Corners are tested
                 // before plain edges so a point in both bands gets the diagonal resize code.
-                bool left = screenPt.X < EDGE;
-                bool right = screenPt.X > w - EDGE;
-                bool top = screenPt.Y < EDGE;
-                bool bottom = screenPt.Y > h - EDGE;
+                bool left = windowPt.X < EDGE;
+                bool right = windowPt.X > w - EDGE;
+                bool top = windowPt.Y < EDGE;
+                bool bottom = windowPt.Y > h - EDGE;
 
                 // These are the standard Win32 hit-test codes: 13/14/16/17 for the four corners,
                 // 10 left, 11 right, 15 bottom. Returning them with handled set makes the system
