@@ -473,14 +473,14 @@ public partial class StickyNoteWindow : System.Windows.Window
             {
                 // An unterminated fence takes every remaining line into the code block.
                 i++; // skip opening fence
-                var sb = new List<string>();
+                var codeLines = new List<string>();
                 while (i < lines.Length && !lines[i].TrimStart().StartsWith("```"))
                 {
-                    sb.Add(lines[i]);
+                    codeLines.Add(lines[i]);
                     i++;
                 }
                 if (i < lines.Length) i++; // skip closing fence
-                result.Add(BuildCodeBlock(string.Join("\n", sb)));
+                result.Add(BuildCodeBlock(string.Join("\n", codeLines)));
                 continue;
             }
 
