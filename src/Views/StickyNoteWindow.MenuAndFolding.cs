@@ -17,7 +17,7 @@ namespace StickyMemo.Views;
 public partial class StickyNoteWindow : Window
 {
     /// <summary>
-    /// F13: 펼침 상태의 우클릭 컨텍스트 메뉴. 색/잠금/숨기기/서식/분류/
+    /// 펼침 상태의 우클릭 컨텍스트 메뉴. 색/잠금/숨기기/서식/분류/
     /// 즐겨찾기/리마인더/내보내기/삭제 등 펼침에서만 쓰이는 전체 옵션.
     /// </summary>
     private void BuildUnfoldedMenu()
@@ -46,7 +46,7 @@ public partial class StickyNoteWindow : Window
         }
         menu.Items.Add(opacityItem);
 
-        // ── F16 글꼴 / 크기 (그룹화) ──
+        // ── 글꼴 / 크기 (그룹화) ──
         var fontSub = new MenuItem { Header = LocalizationService.T("Ctx.Font") };
         foreach (var font in new[] { "맑은 고딕", "나눔고딕", "D2Coding", "Consolas", "Arial" })
         {
@@ -56,7 +56,7 @@ public partial class StickyNoteWindow : Window
             fontSub.Items.Add(fItem);
         }
         fontSub.Items.Add(new Separator());
-        // 크기 서브메뉴 (가독성↑ · 18/20pt 추가)
+        // 크기 서브메뉴
         var sizeSub = new MenuItem { Header = LocalizationService.T("Ctx.Size") };
         foreach (var sz in new[] { 10, 12, 13, 14, 16, 18, 20, 24 })
         {
@@ -221,7 +221,7 @@ public partial class StickyNoteWindow : Window
         menu.Items.Add(archiveItem);
 
         // 2) Delete (Destructive, red)
-        // F19: "닫기(숨기기)" + "삭제"가 무확인으로 나란히 있어 실수로 메모를 잃던 문제 —
+        // "닫기(숨기기)" + "삭제"가 무확인으로 나란히 있어 실수로 메모를 잃던 문제 —
         // 파괴적 옵션은 빨간 글씨로 구분. 소프트-삭제라 영구 손실은 아니나 명확히 표시.
         var deleteItem = new MenuItem
         {

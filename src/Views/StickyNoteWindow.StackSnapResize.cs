@@ -19,7 +19,7 @@ namespace StickyMemo.Views
 {
     public partial class StickyNoteWindow : Window
     {
-        #region Public APIs for StackManager
+        #region Public APIs
 
         private (System.Windows.Media.Brush Brush, Thickness Thickness) _frontFlashOriginal;
         private System.Windows.Media.Brush? _frontFlashBrush;
