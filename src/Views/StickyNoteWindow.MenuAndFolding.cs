@@ -402,8 +402,7 @@ public partial class StickyNoteWindow : Window
         var settings = SettingsService.Instance.Load();
         double foldedW = _miniModeEnabled ? _miniModeWidth : settings.FoldedWidth;
         double foldedH = _miniModeEnabled ? _miniModeHeight : FoldedHeight;
-        var anchor = GetWorkAreaAt(Left + Width / 2.0, Top + Height / 2.0);
-        var workRect = new Rect(anchor.Left, anchor.Top, anchor.Width, anchor.Height);
+        var workRect = GetWorkAreaAt(Left + Width / 2.0, Top + Height / 2.0);
         var dur = TimeSpan.FromMilliseconds(_animSpeed * 0.8);
         var easeOut = new System.Windows.Media.Animation.PowerEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut, Power = 3 };
 
