@@ -823,12 +823,12 @@ namespace StickyMemo.Views
                 MiniInitial.FontSize = initSize;
                 if (_miniModeShowInitial)
                 {
-                    string first = (_vm.Title ?? "")!;
-                    string c = (_vm.Content ?? "")!;
+                    string title = _vm.Title ?? "";
+                    string content = _vm.Content ?? "";
                     // Prefers the first title character, then the first non-blank content
                     // character, and otherwise shows a memo emoji.
-                    string letter = first.Length > 0 ? first[0].ToString()
-                                  : c.Length > 0 ? (c.Trim().Length > 0 ? c.Trim()[0].ToString() : "📝")
+                    string letter = title.Length > 0 ? title[0].ToString()
+                                  : content.Length > 0 ? (content.Trim().Length > 0 ? content.Trim()[0].ToString() : "📝")
                                   : "📝";
                     MiniInitial.Text = letter;
                     MiniInitial.Visibility = Visibility.Visible;
