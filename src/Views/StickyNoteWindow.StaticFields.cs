@@ -12,8 +12,7 @@ public partial class StickyNoteWindow
     private static bool _animEnabled = true;
     private static string _animStyle = "slide";
     /// <summary>
-    /// Animation speed value; the unit is not fixed by this code, and BatchRestoreMode bypasses
-    /// animation regardless of it.
+    /// Base animation duration in milliseconds; BatchRestoreMode bypasses animation regardless of it.
     /// </summary>
     private static double _animSpeed = 180;
     /// <summary>
