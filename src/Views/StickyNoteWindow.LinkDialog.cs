@@ -9,7 +9,7 @@ namespace StickyMemo.Views
 {
     public partial class StickyNoteWindow
     {
-        // ── Premium link dialog ───────────────────────────────────────────────
+        // ── Link dialog ───────────────────────────────────────────────────────
 
         private (string? url, string display) ShowLinkDialog(string initialDisplayText)
         {
