@@ -345,9 +345,9 @@ public partial class FriendsWindow : Window
                     var detail = await OnlineService.Instance.GetWorkspaceDetailAsync(wsId);
                     if (detail == null || detail.Members.Count == 0) return;
                     // The user is excluded by friend code, so memo sends never include the sender.
-                    var mySet = SettingsService.Instance.Load().OnlineFriendCode;
+                    var myCode = SettingsService.Instance.Load().OnlineFriendCode;
                     var recipients = detail.Members
-                        .Where(m => m.FriendCode != mySet)
+                        .Where(m => m.FriendCode != myCode)
                         .Select(m => new Friend { Id = m.UserId, Nickname = m.Nickname, FriendCode = m.FriendCode })
                         .ToList();
                     // A workspace where the user is the only member produces no send event at all.
@@ -430,11 +430,11 @@ public partial class FriendsWindow : Window
                             item.Items.Add(new Separator());
                             var gLabel = new MenuItem { Header = "📂 부서", IsEnabled = false, FontSize = 10 };
                             item.Items.Add(gLabel);
-                            var mySet = SettingsService.Instance.Load().OnlineFriendCode;
+                            var myCode = SettingsService.Instance.Load().OnlineFriendCode;
                             foreach (var grp in detail.Groups)
                             {
                                 var memberCount = detail.Members.Count(m =>
-                                    m.GroupId == grp.Id && m.FriendCode != mySet);
+                                    m.GroupId == grp.Id && m.FriendCode != myCode);
                                 var grpItem = new MenuItem
                                 {
                                     Header = $"{grp.Name}  ({memberCount}명)",
@@ -456,8 +456,8 @@ public partial class FriendsWindow : Window
                                     // may have changed since the menu opened.
                                     var d = await OnlineService.Instance.GetWorkspaceDetailAsync(wsId);
                                     if (d == null) return;
-                                    var myCode3 = SettingsService.Instance.Load().OnlineFriendCode;
-                                    var recipients = d.Members.Where(m => m.GroupId == gid && m.FriendCode != myCode3)
+                                    var myCode = SettingsService.Instance.Load().OnlineFriendCode;
+                                    var recipients = d.Members.Where(m => m.GroupId == gid && m.FriendCode != myCode)
                                         .Select(m => new Friend { Id = m.UserId, Nickname = m.Nickname, FriendCode = m.FriendCode }).ToList();
                                     if (recipients.Count > 0) SendMemoToFriends?.Invoke(recipients);
                                 };
@@ -1062,12 +1062,12 @@ public partial class FriendsWindow : Window
                     var gid = grp.Id;
                     // The per-department count also excludes the user, so it matches what the
                     // department view lists.
-                    var memberCount2 = _currentWorkspaceDetail.Members.Count(m =>
+                    var groupMemberCount = _currentWorkspaceDetail.Members.Count(m =>
                         m.GroupId == gid && m.FriendCode != myCode);
                     var isGroupActive = _selectedFilter == $"group:{wsId}:{gid}";
                     var gItem = MakeSidebarItem(
                         text: $"  {grp.Name}",
-                        count: memberCount2.ToString(),
+                        count: groupMemberCount.ToString(),
                         isActive: isGroupActive,
                         activeBg, activeFg, normalFg, subtextFg,
                         leftIndent: 28,
@@ -1419,9 +1419,9 @@ public partial class FriendsWindow : Window
         {
             // Without any workspace there is no context to choose, so a friend-only invite is
             // created at once and no menu is shown.
-            var (ok0, msg0, invite0) = await OnlineService.Instance.CreateInviteAsync("friend", expiresInHours: 168, maxUses: 0);
-            if (!ok0 || invite0 == null) { MessageBox.Show(msg0, "초대 생성 실패", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            ShowInviteCreatedDialog(invite0);
+            var (ok, msg, invite) = await OnlineService.Instance.CreateInviteAsync("friend", expiresInHours: 168, maxUses: 0);
+            if (!ok || invite == null) { MessageBox.Show(msg, "초대 생성 실패", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            ShowInviteCreatedDialog(invite);
             return;
         }
         // 워크스페이스 있음 → 컨텍스트 선택
