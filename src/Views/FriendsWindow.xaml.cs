@@ -1009,13 +1009,12 @@ public partial class FriendsWindow : Window
                     };
                     plusBtn.MouseEnter += (s, _) => ((System.Windows.Controls.Border)s).Background = FindResource("HoverBackground") as System.Windows.Media.Brush ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray);
                     plusBtn.MouseLeave += (s, _) => ((System.Windows.Controls.Border)s).Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
-                    var addWsId = wsId;
                     plusBtn.MouseLeftButtonUp += async (_, e) =>
                     {
                         // Marked handled so the row's own MouseLeftButtonUp, which would reselect
                         // the workspace, does not also run.
                         e.Handled = true;
-                        await CreateGroupFlow(addWsId);
+                        await CreateGroupFlow(wsId);
                     };
                     wsGrid.Children.Add(plusBtn);
                 }
@@ -1111,11 +1110,10 @@ public partial class FriendsWindow : Window
 
         item.Background = isActive ? activeBg : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
         item.MouseLeftButtonUp += async (_, _) => await onClick();
-        // Copied into a local. The hover handlers compare against the value at build time, and the
-        // item is rebuilt on every UpdateUI.
-        bool active = isActive;
-        item.MouseEnter += (s, _) => { if (!active) ((System.Windows.Controls.Border)s).Background = FindResource("HoverBackground") as System.Windows.Media.Brush ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray); };
-        item.MouseLeave += (s, _) => { if (!active) ((System.Windows.Controls.Border)s).Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent); };
+        // The hover handlers compare against the value at build time, and the item is rebuilt on
+        // every UpdateUI.
+        item.MouseEnter += (s, _) => { if (!isActive) ((System.Windows.Controls.Border)s).Background = FindResource("HoverBackground") as System.Windows.Media.Brush ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray); };
+        item.MouseLeave += (s, _) => { if (!isActive) ((System.Windows.Controls.Border)s).Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent); };
 
         var grid = new System.Windows.Controls.Grid();
 
@@ -1233,8 +1231,7 @@ public partial class FriendsWindow : Window
             var (ok, msg) = await OnlineService.Instance.UpdateWorkspaceGroupAsync(workspaceId, grp.Id, input.Trim(), null);
             if (ok)
             {
-                var detail = await OnlineService.Instance.GetWorkspaceDetailAsync(workspaceId);
-                _currentWorkspaceDetail = detail;
+                _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(workspaceId);
                 UpdateUI();
             }
             else MessageBox.Show(msg, "수정 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1252,8 +1249,7 @@ public partial class FriendsWindow : Window
                 // "all".
                 if (_selectedFilter == $"group:{workspaceId}:{grp.Id}")
                     _selectedFilter = $"workspace:{workspaceId}";
-                var detail = await OnlineService.Instance.GetWorkspaceDetailAsync(workspaceId);
-                _currentWorkspaceDetail = detail;
+                _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(workspaceId);
                 UpdateUI();
             }
             else MessageBox.Show(msg, "삭제 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2532,8 +2528,7 @@ public partial class FriendsWindow : Window
                     var (ok, msg) = await OnlineService.Instance.AssignMemberGroupAsync(detail.Id, member.UserId, null);
                     if (ok)
                     {
-                        var refreshed = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
-                        _currentWorkspaceDetail = refreshed;
+                        _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
                         UpdateUI();
                     }
                     else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2553,8 +2548,7 @@ public partial class FriendsWindow : Window
                         var (ok, msg) = await OnlineService.Instance.AssignMemberGroupAsync(detail.Id, member.UserId, gid);
                         if (ok)
                         {
-                            var refreshed = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
-                            _currentWorkspaceDetail = refreshed;
+                            _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
                             UpdateUI();
                         }
                         else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2573,8 +2567,7 @@ public partial class FriendsWindow : Window
                         var (ok, msg) = await OnlineService.Instance.ChangeMemberRoleAsync(detail.Id, member.UserId, "admin");
                         if (ok)
                         {
-                            var refreshed = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
-                            _currentWorkspaceDetail = refreshed;
+                            _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
                             UpdateUI();
                         }
                         else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2585,8 +2578,7 @@ public partial class FriendsWindow : Window
                         var (ok, msg) = await OnlineService.Instance.ChangeMemberRoleAsync(detail.Id, member.UserId, "member");
                         if (ok)
                         {
-                            var refreshed = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
-                            _currentWorkspaceDetail = refreshed;
+                            _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
                             UpdateUI();
                         }
                         else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2605,8 +2597,7 @@ public partial class FriendsWindow : Window
                     var (ok, msg) = await OnlineService.Instance.KickMemberAsync(detail.Id, member.UserId);
                     if (ok)
                     {
-                        var refreshed = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
-                        _currentWorkspaceDetail = refreshed;
+                        _currentWorkspaceDetail = await OnlineService.Instance.GetWorkspaceDetailAsync(detail.Id);
                         UpdateUI();
                     }
                     else MessageBox.Show(msg, "추방 실패", MessageBoxButton.OK, MessageBoxImage.Warning);
