@@ -45,7 +45,7 @@ public partial class FriendsWindow : Window
     /// tree.
     /// </summary>
     private WorkspaceDetail? _currentWorkspaceDetail;
-    // 모션 B 사이드바 축소 상태
+    // 사이드바 축소 상태
     private bool _sidebarCollapsed;
     // 친구 카드 드래그 상태
     private System.Windows.Point _dragStart;
@@ -142,7 +142,7 @@ public partial class FriendsWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
-    // ===== 사이드바 축소 (모션 B) =====
+    // ===== 사이드바 축소 =====
 
     private void ToggleSidebar_Click(object sender, RoutedEventArgs e)
     {
@@ -173,7 +173,7 @@ public partial class FriendsWindow : Window
         ApplySidebarState();
     }
 
-    /// <summary>모션 B 축소 상태의 펼치기 버튼 : 다시 확장.</summary>
+    /// <summary>축소 상태의 펼치기 버튼 : 다시 확장.</summary>
     private void ToggleSidebar_Border_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         _sidebarCollapsed = false;
