@@ -54,7 +54,7 @@ public partial class SendMemoDialog : Window
 
     private void Cancel_Click(object sender, MouseButtonEventArgs e) { e.Handled = true; DialogResult = false; Close(); }
 
-    private void Cancel_Click2(object sender, RoutedEventArgs e)
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
     {
         DialogResult = false;
         Close();
