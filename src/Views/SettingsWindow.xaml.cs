@@ -268,17 +268,17 @@ public partial class SettingsWindow : Window
     private void LoadStats()
     {
         var db = DatabaseService.Instance;
-        int hc = db.GetNoteCount(null, false);
-        int tc = db.GetTrashCount();
-        int ac = db.GetArchivedCount();
-        int cat = db.GetCategories().Count;
+        int noteCount = db.GetNoteCount(null, false);
+        int trashCount = db.GetTrashCount();
+        int archivedCount = db.GetArchivedCount();
+        int categoryCount = db.GetCategories().Count;
         string path = db.DbPath;
         long bytes = File.Exists(path) ? new FileInfo(path).Length : 0;
         // Sizes below 1 MiB (1048576 bytes) show in KB, larger ones in MB. For example, 524288
         // bytes shows as "512.0 KB" and 3145728 bytes as "3.0 MB".
         string size = bytes < 1048576 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / 1048576.0:F1} MB";
-        TxtStats.Text = $"📝 {hc}  |  📦 {ac}  |  🗑 {tc}  |  " +
-                        $"🏷 {cat}  |  💾 {size}";
+        TxtStats.Text = $"📝 {noteCount}  |  📦 {archivedCount}  |  🗑 {trashCount}  |  " +
+                        $"🏷 {categoryCount}  |  💾 {size}";
     }
 
     private void LoadVersionInfo()
@@ -382,9 +382,9 @@ public partial class SettingsWindow : Window
 
     private void OnlineConnect_Click(object sender, RoutedEventArgs e)
     {
-        var loginWind = new LoginWindow { Owner = this };
-        loginWind.ShowDialog();
-        if (loginWind.Success)
+        var loginWindow = new LoginWindow { Owner = this };
+        loginWindow.ShowDialog();
+        if (loginWindow.Success)
         {
             LoadFriendsPanel();
             SettingsChanged?.Invoke();
