@@ -130,7 +130,7 @@ namespace StickyMemo.Views
 
         private void RebuildCategoryMenu()
         {
-            // The menu is cleared first because it is rebuilt whenever the category signal
+            // The menu is cleared first because it is rebuilt whenever the category signature
             // changes. Without the clear, entries would pile up.
             CtxCategoryMenu.Items.Clear();
             // "(None)" sets CategoryId to null and always sits first, followed by a separator.
@@ -821,7 +821,7 @@ namespace StickyMemo.Views
         private void BulkColor_Click(object sender, RoutedEventArgs e)
         {
             // 색상 서브메뉴와 유사한 메뉴 표시
-            var fakeMenu = new System.Windows.Controls.ContextMenu();
+            var colorMenu = new System.Windows.Controls.ContextMenu();
             // This is a shorter palette than the context menu's, built each time the button is
             // clicked.
             var colors = new[] { ("#FFF9C4","노란"),("#F8BBD0","분홍"),("#B3E5FC","하늘"),
@@ -839,10 +839,10 @@ namespace StickyMemo.Views
                 };
                 mi.Click += (_, _) => ApplyToSelected(n => { n.Color = colorHex; n.UpdatedAt = DateTime.Now;
                     DatabaseService.Instance.SaveNote(n); });
-                fakeMenu.Items.Add(mi);
+                colorMenu.Items.Add(mi);
             }
             // The menu is opened with no placement target, so it appears at the mouse position.
-            fakeMenu.IsOpen = true;
+            colorMenu.IsOpen = true;
         }
 
         private void ClearSelection_Click(object sender, RoutedEventArgs e)
