@@ -687,19 +687,19 @@ public partial class App : System.Windows.Application
         double startY = screen.Top + 30;
         double colX = startX;
         double colY = startY;
-        double maxH = visible[0].Width;
+        double maxW = visible[0].Width;
 
         foreach (var w in visible)
         {
             if (colY + w.Height > screen.Bottom - 10)
             {
-                colX += maxH + 20;
+                colX += maxW + 20;
                 colY = startY;
-                maxH = w.Width;
+                maxW = w.Width;
             }
             w.Left = colX;
             w.Top = colY;
-            maxH = Math.Max(maxH, w.Width);
+            maxW = Math.Max(maxW, w.Width);
             colY += offset;
         }
 
