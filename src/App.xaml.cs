@@ -1559,10 +1559,10 @@ public partial class App : System.Windows.Application
         double noteWidth = memo.Width.HasValue && memo.Width.Value >= 100 ? memo.Width.Value : settings.DefaultWidth;
         double noteHeight = memo.Height.HasValue && memo.Height.Value >= 80 ? memo.Height.Value : settings.DefaultHeight;
 
-        double minSafeLeft = Math.Max(screen.Left + 50, screen.Right - noteWidth - 50);
-        double minSafeTop = Math.Max(screen.Top + 50, screen.Bottom - noteHeight - 80);
-        double safeX = (screen.Left + 50) + Random.Shared.NextDouble() * Math.Max(1, minSafeLeft - (screen.Left + 50));
-        double safeY = (screen.Top + 50) + Random.Shared.NextDouble() * Math.Max(1, minSafeTop - (screen.Top + 50));
+        double maxSafeLeft = Math.Max(screen.Left + 50, screen.Right - noteWidth - 50);
+        double maxSafeTop = Math.Max(screen.Top + 50, screen.Bottom - noteHeight - 80);
+        double safeX = (screen.Left + 50) + Random.Shared.NextDouble() * Math.Max(1, maxSafeLeft - (screen.Left + 50));
+        double safeY = (screen.Top + 50) + Random.Shared.NextDouble() * Math.Max(1, maxSafeTop - (screen.Top + 50));
 
         var categoryId = EnsureReceivedCategory();
 
