@@ -470,9 +470,8 @@ public partial class App : System.Windows.Application
 
         foreach (var (icon, name, title, content, color) in templates)
         {
-            var t = title; var c = content; var col = color;
             templatesMenu.DropDownItems.Add($"{icon}  {name}", null, (_, _) =>
-                Dispatcher.BeginInvoke(() => CreateNoteFromTemplate(t, c, col)));
+                Dispatcher.BeginInvoke(() => CreateNoteFromTemplate(title, content, color)));
         }
 
         return templatesMenu;
