@@ -925,14 +925,14 @@ public partial class App : System.Windows.Application
             _settingsWindow.Activate();
             return;
         }
-        var settings = new SettingsWindow();
-        _settingsWindow = settings;
-        settings.Closed += (_, _) =>
+        var settingsWindow = new SettingsWindow();
+        _settingsWindow = settingsWindow;
+        settingsWindow.Closed += (_, _) =>
         {
-            if (_settingsWindow == settings) _settingsWindow = null;
+            if (_settingsWindow == settingsWindow) _settingsWindow = null;
         };
-        ApplyTitleBarTheme(settings, _currentTheme == "dark");
-        settings.SettingsChanged += () =>
+        ApplyTitleBarTheme(settingsWindow, _currentTheme == "dark");
+        settingsWindow.SettingsChanged += () =>
         {
             SettingsService.Instance.Reload();
             var newSettings = SettingsService.Instance.Load();
@@ -962,18 +962,18 @@ public partial class App : System.Windows.Application
             RebuildTrayMenu();
             InitializeOnlineService(newSettings);
         };
-        settings.OpenFriendsRequested += () =>
+        settingsWindow.OpenFriendsRequested += () =>
         {
             var settingsCheck = SettingsService.Instance.Load();
             if (settingsCheck.OnlineEnabled && !string.IsNullOrEmpty(settingsCheck.OnlineToken))
                 ShowFriendsWindow();
         };
-        settings.UpdateRequested += () => RestartApp();
-        settings.HotkeysChanged += () =>
+        settingsWindow.UpdateRequested += () => RestartApp();
+        settingsWindow.HotkeysChanged += () =>
         {
             try { _hotkeyService?.ApplyFromSettings(); } catch (Exception) { }
         };
-        settings.LanguageChanged += () =>
+        settingsWindow.LanguageChanged += () =>
         {
             var result = System.Windows.MessageBox.Show(
                 Services.LocalizationService.T("Settings.General.LanguageHint") + "\n\n" + Services.LocalizationService.T("Restart.Now"),
@@ -983,7 +983,7 @@ public partial class App : System.Windows.Application
             if (result == System.Windows.MessageBoxResult.Yes)
                 RestartApp();
         };
-        settings.Show();
+        settingsWindow.Show();
     }
 
     private void ShowSettingsToFriendsTab()
