@@ -95,7 +95,7 @@ public class LocalizationService
         // This step matters only for keys absent from the current language. For example,
         // "Common.SaveAndClose" exists only in the Korean table, so English, Japanese and Chinese
         // get the Korean text here.
-        if (Instance._all.TryGetValue("ko", out var ko) && ko.TryGetValue(key, out var v2)) return v2;
+        if (Instance._all.TryGetValue("ko", out var ko) && ko.TryGetValue(key, out var koText)) return koText;
         return key;
     }
 
