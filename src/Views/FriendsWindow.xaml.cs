@@ -61,7 +61,7 @@ public partial class FriendsWindow : Window
     {
         InitializeComponent();
 
-        // 저장된 P2P 정보 표시
+        // 저장된 계정 정보 표시
         var settings = SettingsService.Instance.Load();
         TxtMyNickname.Text = settings.OnlineNickname;
         TxtMyFriendCode.Text = settings.OnlineFriendCode;
@@ -2125,7 +2125,7 @@ public partial class FriendsWindow : Window
         UpdateUI();
     }
 
-    // ===== P2P actions =====
+    // ===== Friend actions =====
 
     /// <summary>제목줄 버튼 — 통합 코드 입력 다이얼로그 (친구코드/초대코드/초대링크 모두 처리).</summary>
     private void UnifiedCodeInput_TitleClick(object sender, RoutedEventArgs e) => UnifiedCodeInput_Click(sender, null!);
