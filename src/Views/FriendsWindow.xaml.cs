@@ -245,11 +245,10 @@ public partial class FriendsWindow : Window
                 var colors = new[] { "#42A5F5", "#66BB6A", "#FFA726", "#AB47BC", "#EF5350", "#26A69A", "#FF7043", "#5C6BC0" };
                 foreach (var c in colors)
                 {
-                    var colorCopy = c;
                     var ci = new MenuItem
                     {
-                        Header = colorCopy,
-                        Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(colorCopy) }
+                        Header = c,
+                        Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(c) }
                     };
                     ci.Click += (_, _) =>
                     {
@@ -259,7 +258,7 @@ public partial class FriendsWindow : Window
                         var fld = _folders.FirstOrDefault(fa => fa.Id == folderId);
                         if (fld != null)
                         {
-                            fld.Color = colorCopy;
+                            fld.Color = c;
                             DatabaseService.Instance.SaveFriendFolder(fld);
                             _folders = DatabaseService.Instance.GetFriendFolders();
                             UpdateUI();
@@ -368,15 +367,14 @@ public partial class FriendsWindow : Window
                 var changeColorW = new MenuItem { Header = "🎨 색상 변경" };
                 foreach (var c in new[] { "#42A5F5", "#66BB6A", "#FFA726", "#AB47BC", "#EF5350", "#26A69A", "#FF7043", "#5C6BC0" })
                 {
-                    var colorCopy = c;
                     var ci = new MenuItem
                     {
-                        Header = colorCopy,
-                        Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(colorCopy) }
+                        Header = c,
+                        Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(c) }
                     };
                     ci.Click += async (_, _) =>
                     {
-                        var (ok, msg) = await OnlineService.Instance.UpdateWorkspaceAsync(wsId, null, null, colorCopy);
+                        var (ok, msg) = await OnlineService.Instance.UpdateWorkspaceAsync(wsId, null, null, c);
                         if (ok) await RefreshAll();
                         else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
                     };
@@ -1296,15 +1294,14 @@ public partial class FriendsWindow : Window
             var changeColorW = new System.Windows.Controls.MenuItem { Header = "🎨 색상 변경" };
             foreach (var c in new[] { "#42A5F5", "#66BB6A", "#FFA726", "#AB47BC", "#EF5350", "#26A69A", "#FF7043", "#5C6BC0" })
             {
-                var colorCopy = c;
                 var ci = new System.Windows.Controls.MenuItem
                 {
-                    Header = colorCopy,
-                    Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(colorCopy) }
+                    Header = c,
+                    Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(c) }
                 };
                 ci.Click += async (_, _) =>
                 {
-                    var (ok, msg) = await OnlineService.Instance.UpdateWorkspaceAsync(ws.Id, color: colorCopy);
+                    var (ok, msg) = await OnlineService.Instance.UpdateWorkspaceAsync(ws.Id, color: c);
                     if (ok) await RefreshAll();
                     else MessageBox.Show(msg, "실패", MessageBoxButton.OK, MessageBoxImage.Warning);
                 };
@@ -1828,10 +1825,9 @@ public partial class FriendsWindow : Window
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             chip.Child = new System.Windows.Controls.TextBlock { Text = preset, FontSize = 12 };
-            var presetCopy = preset;
             chip.MouseLeftButtonUp += (_, _) =>
             {
-                chipResult = presetCopy;
+                chipResult = preset;
                 // Setting DialogResult closes a modal window, so the explicit Close after it is
                 // redundant but harmless.
                 dlg.DialogResult = true;
@@ -1928,18 +1924,17 @@ public partial class FriendsWindow : Window
         var colors = new[] { "#42A5F5", "#66BB6A", "#FFA726", "#AB47BC", "#EF5350", "#26A69A", "#FF7043", "#5C6BC0" };
         foreach (var c in colors)
         {
-            var colorCopy = c;
             var colorItem = new MenuItem
             {
-                Header = colorCopy,
-                Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(colorCopy) }
+                Header = c,
+                Icon = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = ParseBrush(c) }
             };
             colorItem.Click += (_, _) =>
             {
                 var fld = _folders.FirstOrDefault(f => f.Id == folderId);
                 if (fld != null)
                 {
-                    fld.Color = colorCopy;
+                    fld.Color = c;
                     DatabaseService.Instance.SaveFriendFolder(fld);
                     _folders = DatabaseService.Instance.GetFriendFolders();
                     UpdateUI();
@@ -2398,15 +2393,14 @@ public partial class FriendsWindow : Window
         var sortMenu = new MenuItem { Header = "↕  정렬" };
         foreach (var (key, label) in new[] { ("name", "이름순"), ("online", "온라인 우선"), ("code", "코드순") })
         {
-            var keyCopy = key;
-            var item = new MenuItem { Header = (_sortBy == keyCopy ? "✓  " : "     ") + label };
+            var item = new MenuItem { Header = (_sortBy == key ? "✓  " : "     ") + label };
             item.Click += (_, _) =>
             {
-                _sortBy = keyCopy;
+                _sortBy = key;
                 // The combo is kept in sync. Its SelectionChanged fires too and rebuilds again
                 // with the same key.
                 foreach (var it in SortCombo.Items)
-                    if (it is System.Windows.Controls.ComboBoxItem cb && (cb.Tag as string) == keyCopy)
+                    if (it is System.Windows.Controls.ComboBoxItem cb && (cb.Tag as string) == key)
                     {
                         SortCombo.SelectedItem = cb;
                         break;

@@ -107,9 +107,6 @@ namespace StickyMemo.Views
                                   ("#FECDD2","피치"),("#F5F5F5","회색"),("#FFFFFF","흰") };
             foreach (var (hex, label) in colors)
             {
-                // The loop variable is copied into a local so that each Click lambda keeps its own
-                // colour string.
-                var colorHex = hex;
                 var mi = new MenuItem { Header = label };
                 mi.Icon = new System.Windows.Controls.Border
                 {
@@ -119,7 +116,7 @@ namespace StickyMemo.Views
                     BorderBrush = new SolidColorBrush(Colors.LightGray),
                     BorderThickness = new Thickness(0.5)
                 };
-                mi.Click += (_, _) => ApplyToSelected(n => { n.Color = colorHex; n.UpdatedAt = DateTime.Now;
+                mi.Click += (_, _) => ApplyToSelected(n => { n.Color = hex; n.UpdatedAt = DateTime.Now;
                     DatabaseService.Instance.SaveNote(n); });
                 CtxColorMenu.Items.Add(mi);
             }
@@ -829,7 +826,6 @@ namespace StickyMemo.Views
                                   ("#B2DFDB","민트"),("#FFFFFF","흰") };
             foreach (var (hex, label) in colors)
             {
-                var colorHex = hex;
                 var mi = new MenuItem { Header = label };
                 mi.Icon = new System.Windows.Controls.Border
                 {
@@ -837,7 +833,7 @@ namespace StickyMemo.Views
                     CornerRadius = new CornerRadius(3),
                     Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex))
                 };
-                mi.Click += (_, _) => ApplyToSelected(n => { n.Color = colorHex; n.UpdatedAt = DateTime.Now;
+                mi.Click += (_, _) => ApplyToSelected(n => { n.Color = hex; n.UpdatedAt = DateTime.Now;
                     DatabaseService.Instance.SaveNote(n); });
                 colorMenu.Items.Add(mi);
             }

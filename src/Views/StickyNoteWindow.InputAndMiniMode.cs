@@ -839,8 +839,8 @@ namespace StickyMemo.Views
                 }
                 try
                 {
-                    var tc = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(_vm.Color);
-                    double luma = (tc.R * 0.299 + tc.G * 0.587 + tc.B * 0.114);
+                    var noteColor = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(_vm.Color);
+                    double luma = (noteColor.R * 0.299 + noteColor.G * 0.587 + noteColor.B * 0.114);
                     // Uses a fixed luma cutoff of 150 out of 255, separate from IsColorDark. Light
                     // notes get near-black text and darker ones get near-white text. An unparsable
                     // colour leaves the foreground unchanged.

@@ -51,8 +51,7 @@ public partial class StickyNoteWindow : Window
         foreach (var font in new[] { "맑은 고딕", "나눔고딕", "D2Coding", "Consolas", "Arial" })
         {
             var fItem = new MenuItem { Header = font, FontFamily = new System.Windows.Media.FontFamily(font) };
-            var f = font;
-            fItem.Click += (_, _) => _vm.FontFamily = f;
+            fItem.Click += (_, _) => _vm.FontFamily = font;
             fontSub.Items.Add(fItem);
         }
         fontSub.Items.Add(new Separator());
@@ -60,9 +59,8 @@ public partial class StickyNoteWindow : Window
         var sizeSub = new MenuItem { Header = LocalizationService.T("Ctx.Size") };
         foreach (var sz in new[] { 10, 12, 13, 14, 16, 18, 20, 24 })
         {
-            var s = sz;
             var sItem = new MenuItem { Header = $"{sz}pt" };
-            sItem.Click += (_, _) => _vm.FontSize = s;
+            sItem.Click += (_, _) => _vm.FontSize = sz;
             sizeSub.Items.Add(sItem);
         }
         fontSub.Items.Add(sizeSub);
@@ -77,7 +75,7 @@ public partial class StickyNoteWindow : Window
         var favSub = new MenuItem { Header = LocalizationService.T("Ctx.Favorite") };
         // Favorites are read once, when the menu is built, only to mark the check. The check can
         // become stale until the menu is rebuilt.
-        var favMap = DatabaseService.Instance.GetFavorites(); // still needed for ✓ check, but called once
+        var favMap = DatabaseService.Instance.GetFavorites();
         for (int slot = 1; slot <= 9; slot++)
         {
             var s = slot;
@@ -120,16 +118,15 @@ public partial class StickyNoteWindow : Window
             var schedSub = new MenuItem { Header = $"⏰ 예약 전송 {schedSends.Count}건" };
             foreach (var send in schedSends)
             {
-                var s = send;
-                var row = new MenuItem { Header = $"{s.FriendName} — {s.SendAt:M/d HH:mm}  [취소]" };
+                var row = new MenuItem { Header = $"{send.FriendName} — {send.SendAt:M/d HH:mm}  [취소]" };
                 row.Click += (_, _) =>
                 {
                     var r = MessageBox.Show(
-                        $"{s.FriendName}에게 {s.SendAt:M/d HH:mm} 예약 전송을 취소하시겠습니까?",
+                        $"{send.FriendName}에게 {send.SendAt:M/d HH:mm} 예약 전송을 취소하시겠습니까?",
                         "예약 전송 취소", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     // The scheduled send is cancelled only after explicit confirmation.
                     if (r == MessageBoxResult.Yes)
-                        DatabaseService.Instance.CancelScheduledSend(s.Id);
+                        DatabaseService.Instance.CancelScheduledSend(send.Id);
                 };
                 schedSub.Items.Add(row);
             }

@@ -102,14 +102,11 @@ public partial class StickyNoteWindow
                 tile.Child = stack;
             }
 
-            // Copy of the loop variable captured by the click handlers so each tile opens, inserts
-            // or deletes its own file.
-            string filePath = path;
             tile.MouseLeftButtonUp += (_, _) =>
             {
                 // UseShellExecute is required for Process.Start to open a document path with its
                 // associated program; failures such as no associated app are ignored.
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true }); }
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
                 catch { }
             };
 
@@ -123,7 +120,7 @@ public partial class StickyNoteWindow
             if (isImg)
             {
                 var insertMi = new MenuItem { Header = "📥 본문에 삽입" };
-                insertMi.Click += (_, _) => InsertImageIntoBody(filePath);
+                insertMi.Click += (_, _) => InsertImageIntoBody(path);
                 ctx.Items.Add(insertMi);
                 ctx.Items.Add(new Separator());
             }
@@ -133,7 +130,7 @@ public partial class StickyNoteWindow
             {
                 // A failed delete (file in use, already gone) is ignored; the strip is rebuilt
                 // from disk either way, so it shows what actually remains.
-                try { File.Delete(filePath); } catch { }
+                try { File.Delete(path); } catch { }
                 RefreshAttachmentStrip();
             };
             ctx.Items.Add(deleteMi);
@@ -380,10 +377,7 @@ public partial class StickyNoteWindow
                 BorderBrush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#66000000")),
                 BorderThickness = new Thickness(1)
             };
-            // Per-iteration copy captured by the click handler, keeping each item bound to its own
-            // color.
-            var hex = c;
-            item.Click += (_, _) => _vm.Color = hex;
+            item.Click += (_, _) => _vm.Color = c;
             colorMenu.Items.Add(item);
         }
         return colorMenu;

@@ -397,7 +397,6 @@ namespace StickyMemo.Views
                 }
 
                 row.Child = rowGrid;
-                var target = win;
                 row.MouseEnter += (_, _) => row.SetResourceReference(Border.BackgroundProperty, "MenuHoverBackground");
                 row.MouseLeave += (_, _) => row.Background = System.Windows.Media.Brushes.Transparent;
                 row.MouseLeftButtonDown += (_, me) =>
@@ -406,19 +405,19 @@ namespace StickyMemo.Views
                     if (_stackPopup != null) _stackPopup.IsOpen = false;
                     _stackPopup = null;
 
-                    // A folded target is unfolded first so that the jump shows its full content.
-                    if (target._vm.IsFolded)
-                        target._vm.ToggleFoldCommand.Execute(null);
+                    // A folded note is unfolded first so that the jump shows its full content.
+                    if (win._vm.IsFolded)
+                        win._vm.ToggleFoldCommand.Execute(null);
 
-                    target.Show();
-                    target.Activate();
-                    target.Topmost = true;
+                    win.Show();
+                    win.Activate();
+                    win.Topmost = true;
                     // Forced topmost to come to the front, then set back to the pinned state once
                     // the dispatcher is idle. Unpinned notes therefore don't stay above other
                     // windows.
-                    target.Dispatcher.BeginInvoke(new Action(() =>
+                    win.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        target.Topmost = target.ViewModel.IsPinned;
+                        win.Topmost = win.ViewModel.IsPinned;
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 };
                 panel.Children.Add(row);
@@ -429,7 +428,6 @@ namespace StickyMemo.Views
             panel.Children.Add(footerSep);
 
             var actionBar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(4, 0, 4, 2) };
-            var groupRef = group;
 
             var btnTidy = CreatePopupAction("📐 정리", () =>
             {
@@ -440,10 +438,10 @@ namespace StickyMemo.Views
                 // list order (by Id) sets the 25-unit cascade. Example: the third note goes to
                 // Left+50, Top+50.
                 double baseLeft = Left, baseTop = Top;
-                for (int i = 0; i < groupRef.Count; i++)
+                for (int i = 0; i < group.Count; i++)
                 {
-                    groupRef[i].Left = baseLeft + i * offset;
-                    groupRef[i].Top = baseTop + i * offset;
+                    group[i].Left = baseLeft + i * offset;
+                    group[i].Top = baseTop + i * offset;
                 }
             });
             actionBar.Children.Add(btnTidy);
@@ -452,7 +450,7 @@ namespace StickyMemo.Views
             {
                 if (_stackPopup != null) _stackPopup.IsOpen = false;
                 _stackPopup = null;
-                foreach (var win in groupRef)
+                foreach (var win in group)
                 {
                     if (!win._vm.IsFolded)
                         win._vm.ToggleFoldCommand.Execute(null);
@@ -464,7 +462,7 @@ namespace StickyMemo.Views
             {
                 if (_stackPopup != null) _stackPopup.IsOpen = false;
                 _stackPopup = null;
-                foreach (var win in groupRef)
+                foreach (var win in group)
                 {
                     // The note that opened the popup stays. Every other one is marked hidden
                     // before closing.
